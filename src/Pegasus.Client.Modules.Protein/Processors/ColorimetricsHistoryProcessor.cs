@@ -14,6 +14,7 @@ using Prism.Services.Dialogs;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using PlotHelper = Pegasus.Client.Core.CommonUI.PlotHelper;
 
 namespace Pegasus.Client.Modules.Protein
 {

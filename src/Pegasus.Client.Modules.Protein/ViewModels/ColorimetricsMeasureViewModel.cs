@@ -54,7 +54,7 @@ namespace Pegasus.Client.Modules.Protein
 
         private DelegateCommand _showHelpDialogCommand;
 
-        protected ColorimetricsMeasureViewModel(IMeasureEngineClient measureEngineClient, IRegionManager regionManager,
+        public ColorimetricsMeasureViewModel(IMeasureEngineClient measureEngineClient, IRegionManager regionManager,
             IEventAggregator eventAggregator, IDialogService dialogService, IDataEngineClient dataEngineClient):
             base(measureEngineClient, regionManager, eventAggregator, dialogService, dataEngineClient)
         {
@@ -590,7 +590,7 @@ namespace Pegasus.Client.Modules.Protein
                         if (value.Hz.HasValue && value.TbValue.HasValue && IsValidWaveLength(value.TbValue.Value))
                         {
                             var absorb = 0.0;
-                            VectorTools.ExtractElement(data.DataVector, value.Hz.Value, ref absorb);
+                            VectorTools.ExtractElement(data.DataVector, value.Hz.Value, out absorb);
                             data.Absorbances.Add(Math.Round(absorb, 3));
                         }
                         else

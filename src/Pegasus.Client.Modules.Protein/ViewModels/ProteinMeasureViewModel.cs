@@ -7,6 +7,7 @@ using System.Linq;
 using DataStorage.SharedObjects;
 using DataVectorInterfaces;
 using DataVectorOperations;
+using Microsoft.Extensions.Logging;
 using Pegasus.Client.Core.Messaging;
 using Pegasus.Client.Core.ViewObjects;
 using Pegasus.Client.Core.Infrastructure;
@@ -446,7 +447,7 @@ namespace Pegasus.Client.Modules.Protein
                     }
                     else
                     {
-                        VectorTools.ExtractElement(item.DataVector, wavlength.Hz.Value, ref sample);
+                        VectorTools.ExtractElement(item.DataVector, wavlength.Hz.Value, out sample);
                         item.Absorbances.Add(Math.Round(sample, 3));
                     }
                 }

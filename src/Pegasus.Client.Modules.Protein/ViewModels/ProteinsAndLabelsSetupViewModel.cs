@@ -8,7 +8,7 @@ using Pegasus.Client.Core.Domain;
 using Pegasus.Client.Core.Infrastructure;
 using Pegasus.Client.Core.Infrastructure.Services;
 using Pegasus.Client.Core.Messaging;
-using Pegasus.Client.Core.Resources.Localization.Strings;
+using Pegasus.Client.Core.Resources.Localization;
 using Pegasus.Client.Core.ViewObjects;
 using Pegasus.Common.Constants;
 using Pegasus.Common.Contracts.DataEngine;
