@@ -44,17 +44,17 @@ namespace Pegasus.Common.Constants
         Percentage = OtherProteinE11Percent,
         NttBsa = OtherProteinE11Percent,
 
-        // Other protein given by its molar extinction coefficient and molecular weight (methods stored in the data engine).
+        // Other protein given by its molar extinction coefficient and molecular weight.
         OtherProteinE1 = 6,
         OtherEmw = OtherProteinE1,
-        OtherPreDefined = OtherProteinE1,
-        Ntt = OtherProteinE1,
 
-        // User-defined protein: molar or E 1% as it says.
+        // A protein of the user's own or a method stored in the data engine: molar or E 1% as it says.
         OtherProtein = 7,
         UserDefined = OtherProtein,
         Custom = OtherProtein,
-        Other = OtherProtein
+        Other = OtherProtein,
+        Ntt = OtherProtein,
+        OtherPreDefined = OtherProtein
     }
 
     public enum InstrumentMeasureStatus

@@ -54,7 +54,7 @@ namespace Pegasus.Client.Core.Domain
                 new ProteinType { Name = "IgG", Type = ProteinTypeEnum.IgG, ExtCoeff = 13.7, MWkda = 150, Epsilon1000 = 210 },
                 new ProteinType { Name = "Lysozyme", Type = ProteinTypeEnum.Lysozyme, ExtCoeff = 26.4, MWkda = 14.3, Epsilon1000 = 37.752 },
                 new ProteinType { Name = "Other protein (E 1%)", Type = ProteinTypeEnum.OtherProteinE11Percent, ExtCoeff = 10 },
-                new ProteinType { Name = "Other protein (ε + MW)", Type = ProteinTypeEnum.OtherProteinE1, MWkda = 66.4, Epsilon1000 = 43.824, IsMolar = true }
+                new ProteinType { Name = "Other protein (ε + MW)", Type = ProteinTypeEnum.OtherProtein, MWkda = 66.4, Epsilon1000 = 43.824, IsMolar = true }
             };
         }
 
