@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace Pegasus.Client.Core.CommonUI.Controls
+{
+    public partial class WibHelpSelectionView : UserControl
+    {
+        public WibHelpSelectionView()
+        {
+            InitializeComponent();
+        }
+    }
+}

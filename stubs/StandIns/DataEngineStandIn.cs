@@ -1,0 +1,161 @@
+// Stand-in for the data engine: an in-process store of experiments, measurements and configuration, with the
+// protein methods, dyes and colorimetric standard curves seeded from the JSON files in StandInData/.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Pegasus.Backend.Core.DataObjects;
+using Pegasus.Client.Core.Messaging;
+using Pegasus.Common.Contracts.DataEngine;
+using Pegasus.Common.Contracts.Instrument.TransferObjects;
+using Pegasus.Common.Utilities;
+using Prism.Events;
+
+namespace Pegasus.StandIns
+{
+    /// <summary>An experiment as the data engine keeps it.</summary>
+    public class Experiment
+    {
+        public Guid Id { get; set; }
+
+        /// <summary>The application's major type: "ProteinA205", "ProteinA280", "ProteinsAndLabels" or "Colorimetrics".</summary>
+        public string Application { get; set; }
+
+        public string ApplicationType { get; set; }
+
+        public bool IsEnded { get; set; }
+
+        public List<MeasurementTO> Measurements { get; set; } = new List<MeasurementTO>();
+    }
+
+    public class DataEngineStandIn : IDataEngineClient
+    {
+        private readonly IEventAggregator _eventAggregator;
+        private readonly List<ProteinMethodData> _methods;
+        private readonly List<DyeData> _dyes;
+        private readonly List<ColorimetricsStandardData> _standardCurves;
+
+        public DataEngineStandIn(IEventAggregator eventAggregator, string dataFolder = null)
+        {
+            _eventAggregator = eventAggregator;
+            dataFolder ??= Path.Combine(AppContext.BaseDirectory, "StandInData");
+            _methods = File.ReadAllText(Path.Combine(dataFolder, "protein-methods.json")).FromJson<List<ProteinMethodData>>();
+            _dyes = File.ReadAllText(Path.Combine(dataFolder, "dyes.json")).FromJson<List<DyeData>>();
+            _standardCurves = File.ReadAllText(Path.Combine(dataFolder, "colorimetric-standards.json"))
+                .FromJson<List<ColorimetricsStandardData>>();
+        }
+
+        public List<Experiment> Experiments { get; } = new List<Experiment>();
+
+        /// <summary>What SaveConfiguration saved, merged by key.</summary>
+        public Dictionary<string, string> Configuration { get; } = new Dictionary<string, string>();
+
+        /// <summary>Adds a measurement to its experiment (created on its first measurement) or replaces the one with its Id.</summary>
+        public void StoreMeasurement(MeasurementTO measurementTo, string application)
+        {
+            var experiment = Experiments.FirstOrDefault(e => e.Id == measurementTo.ExperimentId);
+            if (experiment == null)
+            {
+                experiment = new Experiment
+                {
+                    Id = measurementTo.ExperimentId,
+                    Application = application,
+                    ApplicationType = measurementTo.AppTypeSearchable
+                };
+                Experiments.Add(experiment);
+            }
+
+            var index = experiment.Measurements.FindIndex(m => m.Id == measurementTo.Id);
+            if (index >= 0)
+            {
+                experiment.Measurements[index] = measurementTo;
+            }
+            else
+            {
+                experiment.Measurements.Add(measurementTo);
+            }
+        }
+
+        public void EndExperiment(Guid experimentId)
+        {
+            var experiment = Experiments.FirstOrDefault(e => e.Id == experimentId);
+            if (experiment != null)
+            {
+                experiment.IsEnded = true;
+            }
+        }
+
+        public void UpdateMeasurementBlobData(Guid measurementId, Dictionary<string, object> blobData)
+        {
+            var measurement = Experiments.SelectMany(e => e.Measurements).FirstOrDefault(m => m.Id == measurementId);
+            if (measurement != null)
+            {
+                measurement.Blob = blobData.SerializeToBytes();
+            }
+        }
+
+        public void QueryProteinMethods()
+        {
+            _eventAggregator.GetEvent<PubSubEvent<IProteinMethodQueryResponseEvent>>()
+                .Publish(new ProteinMethodQueryResponse { Methods = _methods.ToList() });
+        }
+
+        public void QueryDyes()
+        {
+            _eventAggregator.GetEvent<PubSubEvent<IDyeQueryResponseEvent>>().Publish(new DyeQueryResponse { Dyes = _dyes.ToList() });
+        }
+
+        public void QueryColorimetricsStandardData()
+        {
+            _eventAggregator.GetEvent<PubSubEvent<IColorimetricsStandardDataQueryEvent>>()
+                .Publish(new StandardDataQueryResponse { IsSucceeded = true, StandardDatas = _standardCurves.ToList() });
+        }
+
+        public void QueryMeasurements(Guid experimentId)
+        {
+            var measurements = Experiments.FirstOrDefault(e => e.Id == experimentId)?.Measurements ?? new List<MeasurementTO>();
+            var copies = measurements.Select(m => new MeasurementTO
+            {
+                Id = m.Id,
+                ExperimentId = m.ExperimentId,
+                MeasurementType = m.MeasurementType,
+                AppTypeSearchable = m.AppTypeSearchable,
+                Blob = (byte[])m.Blob?.Clone()
+            }).ToList();
+            _eventAggregator.GetEvent<PubSubEvent<IMeasurementQueryResponseEvent>>()
+                .Publish(new MeasurementQueryResponse { ExperimentId = experimentId, Measurements = copies });
+        }
+
+        public void SaveConfiguration(Dictionary<string, string> configuration)
+        {
+            foreach (var entry in configuration)
+            {
+                Configuration[entry.Key] = entry.Value;
+            }
+        }
+
+        private class ProteinMethodQueryResponse : IProteinMethodQueryResponseEvent
+        {
+            public IEnumerable<ProteinMethodData> Methods { get; set; }
+        }
+
+        private class DyeQueryResponse : IDyeQueryResponseEvent
+        {
+            public IEnumerable<DyeData> Dyes { get; set; }
+        }
+
+        private class StandardDataQueryResponse : IColorimetricsStandardDataQueryEvent
+        {
+            public bool IsSucceeded { get; set; }
+
+            public IEnumerable<ColorimetricsStandardData> StandardDatas { get; set; }
+        }
+
+        private class MeasurementQueryResponse : IMeasurementQueryResponseEvent
+        {
+            public Guid ExperimentId { get; set; }
+
+            public IEnumerable<MeasurementTO> Measurements { get; set; }
+        }
+    }
+}
