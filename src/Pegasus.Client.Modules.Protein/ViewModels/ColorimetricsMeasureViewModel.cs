@@ -492,6 +492,7 @@ namespace Pegasus.Client.Modules.Protein
                 throw new Exception("The application type name is expected.");
 
             ApplicationType = p.GetValue<string>("ApplicationTypeName");
+            ColorimetricsProteinWavelength = DomainHelper.GetColorimetricsProteinWavelength(ApplicationType);
 
             base.OnNavigatedTo(navigationContext);
 
