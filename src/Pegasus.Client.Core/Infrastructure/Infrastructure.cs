@@ -42,9 +42,10 @@ namespace Pegasus.Client.Core.Infrastructure
     {
         public static ProteinUnitsEnum ProteinUnits { get; set; } = ProteinUnitsEnum.MgPerMl;
 
-        public static bool ProteinBaselineCorrection { get; set; } = true;
+        /// <summary>The protein baseline correction, as the protein processors save it (under the "Dna" names).</summary>
+        public static bool ProteinBaselineCorrection => BaselineCorrectionDna;
 
-        public static float ProteinBaselineWavelength { get; set; } = 340f;
+        public static float ProteinBaselineWavelength => BaselineWavelengthDna;
 
         public static bool BaselineCorrectionDna { get; set; } = true;
 
@@ -64,8 +65,6 @@ namespace Pegasus.Client.Core.Infrastructure
             ServiceLocator.Current.GetInstance<IDataEngineClient>().SaveConfiguration(new Dictionary<string, string>
             {
                 { nameof(ProteinUnits), ProteinUnits.ToString() },
-                { nameof(ProteinBaselineCorrection), ProteinBaselineCorrection.ToString() },
-                { nameof(ProteinBaselineWavelength), ProteinBaselineWavelength.ToString(CultureInfo.InvariantCulture) },
                 { nameof(BaselineCorrectionDna), BaselineCorrectionDna.ToString() },
                 { nameof(BaselineWavelengthDna), BaselineWavelengthDna.ToString(CultureInfo.InvariantCulture) },
                 { nameof(ProteinAnalysisCorrection), ProteinAnalysisCorrection.ToString() },
