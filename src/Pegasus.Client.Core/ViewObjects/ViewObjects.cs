@@ -149,7 +149,8 @@ namespace Pegasus.Client.Core.ViewObjects
         public int StandardNum { get; set; }
     }
 
-    public class WibHelpLevel
+    /// <summary>A help page of an alert; two levels naming the same page are equal.</summary>
+    public record WibHelpLevel
     {
         public string Title { get; set; }
 
