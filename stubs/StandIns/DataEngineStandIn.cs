@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Pegasus.Backend.Core.DataObjects;
+using Pegasus.Client.Core.Infrastructure;
 using Pegasus.Client.Core.Messaging;
 using Pegasus.Common.Contracts.DataEngine;
 using Pegasus.Common.Contracts.Instrument.TransferObjects;
@@ -96,19 +97,19 @@ namespace Pegasus.StandIns
 
         public void QueryProteinMethods()
         {
-            _eventAggregator.GetEvent<PubSubEvent<IProteinMethodQueryResponseEvent>>()
-                .Publish(new ProteinMethodQueryResponse { Methods = _methods.ToList() });
+            Reply(() => _eventAggregator.GetEvent<PubSubEvent<IProteinMethodQueryResponseEvent>>()
+                .Publish(new ProteinMethodQueryResponse { Methods = _methods.ToList() }));
         }
 
         public void QueryDyes()
         {
-            _eventAggregator.GetEvent<PubSubEvent<IDyeQueryResponseEvent>>().Publish(new DyeQueryResponse { Dyes = _dyes.ToList() });
+            Reply(() => _eventAggregator.GetEvent<PubSubEvent<IDyeQueryResponseEvent>>().Publish(new DyeQueryResponse { Dyes = _dyes.ToList() }));
         }
 
         public void QueryColorimetricsStandardData()
         {
-            _eventAggregator.GetEvent<PubSubEvent<IColorimetricsStandardDataQueryEvent>>()
-                .Publish(new StandardDataQueryResponse { IsSucceeded = true, StandardDatas = _standardCurves.ToList() });
+            Reply(() => _eventAggregator.GetEvent<PubSubEvent<IColorimetricsStandardDataQueryEvent>>()
+                .Publish(new StandardDataQueryResponse { IsSucceeded = true, StandardDatas = _standardCurves.ToList() }));
         }
 
         public void QueryMeasurements(Guid experimentId)
@@ -122,8 +123,25 @@ namespace Pegasus.StandIns
                 AppTypeSearchable = m.AppTypeSearchable,
                 Blob = (byte[])m.Blob?.Clone()
             }).ToList();
-            _eventAggregator.GetEvent<PubSubEvent<IMeasurementQueryResponseEvent>>()
-                .Publish(new MeasurementQueryResponse { ExperimentId = experimentId, Measurements = copies });
+            Reply(() => _eventAggregator.GetEvent<PubSubEvent<IMeasurementQueryResponseEvent>>()
+                .Publish(new MeasurementQueryResponse { ExperimentId = experimentId, Measurements = copies }));
+        }
+
+        /// <summary>
+        /// A server's reply arrives after the request returns: in a host it is posted to the UI context
+        /// (so a dialog that queries in its constructor is opened before the reply); without a UI, at once.
+        /// </summary>
+        private static void Reply(Action publish)
+        {
+            var context = Extensions.UISynchronizationContext;
+            if (context == null)
+            {
+                publish();
+            }
+            else
+            {
+                context.Post(_ => publish(), null);
+            }
         }
 
         public void SaveConfiguration(Dictionary<string, string> configuration)
