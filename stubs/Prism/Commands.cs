@@ -26,8 +26,8 @@ namespace Prism.Commands
 
         public DelegateCommand(Action executeMethod, Func<bool> canExecuteMethod)
         {
-            _executeMethod = executeMethod ?? throw new ArgumentNullException(nameof(executeMethod));
-            _canExecuteMethod = canExecuteMethod ?? throw new ArgumentNullException(nameof(canExecuteMethod));
+            _executeMethod = executeMethod;
+            _canExecuteMethod = canExecuteMethod;
         }
 
         public void Execute() => _executeMethod();
@@ -48,8 +48,8 @@ namespace Prism.Commands
 
         public DelegateCommand(Action<T> executeMethod, Func<T, bool> canExecuteMethod)
         {
-            _executeMethod = executeMethod ?? throw new ArgumentNullException(nameof(executeMethod));
-            _canExecuteMethod = canExecuteMethod ?? throw new ArgumentNullException(nameof(canExecuteMethod));
+            _executeMethod = executeMethod;
+            _canExecuteMethod = canExecuteMethod;
         }
 
         public void Execute(T parameter) => _executeMethod(parameter);

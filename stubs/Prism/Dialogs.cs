@@ -116,7 +116,7 @@ namespace Prism.Services.Dialogs
 
         public DialogService(IContainerExtension containerExtension)
         {
-            _containerExtension = containerExtension ?? throw new ArgumentNullException(nameof(containerExtension));
+            _containerExtension = containerExtension;
         }
 
         public void Show(string name, IDialogParameters parameters, Action<IDialogResult> callback)

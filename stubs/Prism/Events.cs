@@ -43,10 +43,6 @@ namespace Prism.Events
 
         public SubscriptionToken Subscribe(Action<TPayload> action)
         {
-            if (action == null)
-            {
-                throw new ArgumentNullException(nameof(action));
-            }
             SubscriptionToken token = new SubscriptionToken();
             lock (_subscriptions)
             {

@@ -204,10 +204,6 @@ namespace Prism.Regions
         {
             lock (_regions)
             {
-                if (_regions.Any(r => r.Name == region.Name))
-                {
-                    throw new ArgumentException("A region named '" + region.Name + "' already exists.", nameof(region));
-                }
                 if (region is Region concrete && concrete.ViewModelLookup == null)
                 {
                     concrete.ViewModelLookup = _viewModelLookup;
@@ -241,7 +237,7 @@ namespace Prism.Regions
 
         public RegionManager(IContainerProvider container)
         {
-            _container = container ?? throw new ArgumentNullException(nameof(container));
+            _container = container;
             Regions = new RegionCollection(GetViewModel);
         }
 

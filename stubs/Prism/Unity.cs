@@ -16,7 +16,7 @@ namespace Prism.Unity
 
         public UnityContainerExtension(IUnityContainer container)
         {
-            Instance = container ?? throw new ArgumentNullException(nameof(container));
+            Instance = container;
             Instance.RegisterInstance<IContainerExtension>(this);
             Instance.RegisterInstance<IContainerProvider>(this);
             Instance.RegisterInstance<IContainerRegistry>(this);
@@ -67,7 +67,7 @@ namespace Prism.Unity
 
         public UnityServiceLocatorAdapter(IUnityContainer container)
         {
-            _container = container ?? throw new ArgumentNullException(nameof(container));
+            _container = container;
         }
 
         protected override object DoGetInstance(Type serviceType, string key) => _container.Resolve(serviceType, key);

@@ -186,10 +186,11 @@ namespace Pegasus.Client.Modules.Protein
                 if (rel.Parameters.TryGetValue("Standards", out List<StandardDataInfo> standards))
                 {
                     // Adding more standards: those measured before keep their absorbances.
-                    foreach (var standard in standards.Where(s => isLoadMoreStandard))
+                    var measured = isLoadMoreStandard ? ConcreteViewModel.StandardConcentrations : new List<StandardDataInfo>();
+                    foreach (var standard in standards)
                     {
-                        var measured = ConcreteViewModel.StandardConcentrations.FirstOrDefault(s => s.StandardId == standard.StandardId);
-                        standard.ReplicateAbsorbances = measured?.ReplicateAbsorbances ?? new List<double>();
+                        standard.ReplicateAbsorbances = measured.FirstOrDefault(s => s.StandardId == standard.StandardId)?.ReplicateAbsorbances
+                                                        ?? new List<double>();
                     }
 
                     ConcreteViewModel.StandardConcentrations = standards;
