@@ -151,6 +151,19 @@ namespace Pegasus.Client.Modules.Protein.Tests
             Assert.Equal("330", _host.DataEngine.Configuration["BaselineWavelengthDna"]);
         }
 
+        [Fact]
+        public void AFailedMeasurementAddsNoRowAndLetsTheUserMeasureAgain()
+        {
+            var viewModel = _host.Open<ProteinA205MeasureViewModel>();
+            viewModel.HeaderViewModel.SetupCommand.Execute();
+            viewModel.HeaderViewModel.MeasureCommand.Execute();
+
+            Assert.Empty(viewModel.SpectralDataList);
+            Assert.Equal(InstrumentMeasureStatus.MeasureFailed, viewModel.InstrumentMeasureStatus);
+            Assert.Equal("Sample 1", viewModel.HeaderViewModel.NextSampleName);
+            Assert.True(viewModel.HeaderViewModel.MeasureCommand.CanExecute());
+        }
+
         private ProteinA205MeasureViewModel MeasureTwoSamples()
         {
             _host.WriteSpectrum("blank", w => 0.01);
