@@ -1,15 +1,46 @@
 // Stand-in for Prism (Prism.Common): written for this project from its callers, not Prism's code.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 
 namespace Prism.Common
 {
-    internal static class ParameterConverter
+    /// <summary>Named values of a navigation or a dialog; a value is read back converted to the type asked for.</summary>
+    public abstract class ParametersBase : IEnumerable<KeyValuePair<string, object>>
     {
-        public static bool TryFind(List<KeyValuePair<string, object>> entries, string key, out object value)
+        private readonly List<KeyValuePair<string, object>> _entries = new List<KeyValuePair<string, object>>();
+
+        public int Count => _entries.Count;
+
+        public IEnumerable<string> Keys => _entries.Select(e => e.Key).Distinct().ToList();
+
+        public object this[string key] => TryFind(key, out object value) ? value : null;
+
+        public void Add(string key, object value) => _entries.Add(new KeyValuePair<string, object>(key, value));
+
+        public bool ContainsKey(string key) => TryFind(key, out object _);
+
+        public T GetValue<T>(string key)
         {
-            foreach (KeyValuePair<string, object> entry in entries)
+            TryGetValue(key, out T value);
+            return value;
+        }
+
+        public bool TryGetValue<T>(string key, out T value)
+        {
+            value = default(T);
+            return TryFind(key, out object raw) && TryConvert(raw, out value);
+        }
+
+        public IEnumerator<KeyValuePair<string, object>> GetEnumerator() => _entries.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+        private bool TryFind(string key, out object value)
+        {
+            foreach (KeyValuePair<string, object> entry in _entries)
             {
                 if (entry.Key == key)
                 {
@@ -19,12 +50,6 @@ namespace Prism.Common
             }
             value = null;
             return false;
-        }
-
-        public static bool TryGetValue<T>(List<KeyValuePair<string, object>> entries, string key, out T value)
-        {
-            value = default(T);
-            return TryFind(entries, key, out object raw) && TryConvert(raw, out value);
         }
 
         private static bool TryConvert<T>(object source, out T value)

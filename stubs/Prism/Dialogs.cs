@@ -31,28 +31,8 @@ namespace Prism.Services.Dialogs
         bool TryGetValue<T>(string key, out T value);
     }
 
-    public class DialogParameters : IDialogParameters, IEnumerable<KeyValuePair<string, object>>
+    public class DialogParameters : ParametersBase, IDialogParameters
     {
-        private readonly List<KeyValuePair<string, object>> _entries = new List<KeyValuePair<string, object>>();
-
-        public DialogParameters()
-        {
-        }
-
-        public int Count => _entries.Count;
-        public IEnumerable<string> Keys => _entries.Select(e => e.Key).Distinct().ToList();
-        public void Add(string key, object value) => _entries.Add(new KeyValuePair<string, object>(key, value));
-        public bool ContainsKey(string key) => ParameterConverter.TryFind(_entries, key, out object _);
-
-        public T GetValue<T>(string key)
-        {
-            ParameterConverter.TryGetValue(_entries, key, out T value);
-            return value;
-        }
-
-        public bool TryGetValue<T>(string key, out T value) => ParameterConverter.TryGetValue(_entries, key, out value);
-        public IEnumerator<KeyValuePair<string, object>> GetEnumerator() => _entries.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public interface IDialogResult

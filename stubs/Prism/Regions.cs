@@ -12,24 +12,8 @@ using Prism.Mvvm;
 
 namespace Prism.Regions
 {
-    public class NavigationParameters : IEnumerable<KeyValuePair<string, object>>
+    public class NavigationParameters : ParametersBase
     {
-        private readonly List<KeyValuePair<string, object>> _entries = new List<KeyValuePair<string, object>>();
-
-        public object this[string key] => ParameterConverter.TryFind(_entries, key, out object value) ? value : null;
-
-        public void Add(string key, object value) => _entries.Add(new KeyValuePair<string, object>(key, value));
-        public bool ContainsKey(string key) => ParameterConverter.TryFind(_entries, key, out object _);
-
-        public T GetValue<T>(string key)
-        {
-            ParameterConverter.TryGetValue(_entries, key, out T value);
-            return value;
-        }
-
-        public bool TryGetValue<T>(string key, out T value) => ParameterConverter.TryGetValue(_entries, key, out value);
-        public IEnumerator<KeyValuePair<string, object>> GetEnumerator() => _entries.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class NavigationContext
