@@ -160,7 +160,7 @@ namespace Pegasus.Client.Modules.Protein.Tests
             Assert.Equal(1530.892, viewModel.SpectralDataList[7].Concentration, 2);
             viewModel.ToggleCheckColumnCommand.Execute(viewModel.DynamicColumnSource[1]);
 
-            var args = WorkflowArgs(StoredBlob(viewModel.AppProcessor.MeasurementTOs.Last().Id));
+            var args = TestHost.WorkflowArgs(_host.StoredBlob(viewModel.AppProcessor.MeasurementTOs.Last().Id));
             Assert.Equal("[600]", args["colorimetricslist"]);
             Assert.Equal("UgPerMl", args["ProteinUnit"]);
             Assert.Equal(new[] { "Replicate" }, TypeSerializer.DeserializeFromString<string[]>(args["DynamicColumns"]));
@@ -279,16 +279,6 @@ namespace Pegasus.Client.Modules.Protein.Tests
                 Assert.True(viewModel.HeaderViewModel.MeasureCommand.CanExecute());
                 viewModel.HeaderViewModel.MeasureCommand.Execute();
             }
-        }
-
-        private byte[] StoredBlob(Guid measurementId)
-        {
-            return _host.DataEngine.Experiments.SelectMany(e => e.Measurements).Single(m => m.Id == measurementId).Blob;
-        }
-
-        private static Dictionary<string, string> WorkflowArgs(byte[] blob)
-        {
-            return TypeSerializer.DeserializeFromString<Dictionary<string, string>>((string)blob.DeserializeDictionaryFromBytes()[BlobKeys.WorkflowArgs]);
         }
 
         /// <summary>

@@ -87,8 +87,8 @@ namespace Pegasus.Client.Modules.Protein.Tests
             viewModel.DeleteWavelengthCommand.Execute(viewModel.Wavelengths[2]);
             viewModel.DeleteWavelengthCommand.Execute(viewModel.Wavelengths[1]);
             Assert.Equal(new double?[] { 0.5 }, viewModel.SpectralDataList[0].ProteinA205Absorbances);
-            Assert.Equal("[280]", WorkflowArgs(viewModel.AppProcessor.MeasurementTOs.Last().Blob)["proteina205list"]);
-            Assert.Equal("[280]", WorkflowArgs(StoredBlob(viewModel.AppProcessor.MeasurementTOs.Last().Id))["proteina205list"]);
+            Assert.Equal("[280]", TestHost.WorkflowArgs(viewModel.AppProcessor.MeasurementTOs.Last().Blob)["proteina205list"]);
+            Assert.Equal("[280]", TestHost.WorkflowArgs(_host.StoredBlob(viewModel.AppProcessor.MeasurementTOs.Last().Id))["proteina205list"]);
         }
 
         [Fact]
@@ -101,7 +101,7 @@ namespace Pegasus.Client.Modules.Protein.Tests
             Assert.Equal(22 * 1000.0 / 31, viewModel.SpectralDataList[1].Concentration, 3);
 
             viewModel.ToggleCheckColumnCommand.Execute(viewModel.DynamicColumnSource[0]);
-            var args = WorkflowArgs(StoredBlob(viewModel.AppProcessor.MeasurementTOs.Last().Id));
+            var args = TestHost.WorkflowArgs(_host.StoredBlob(viewModel.AppProcessor.MeasurementTOs.Last().Id));
             Assert.Equal("UgPerMl", args["ProteinUnit"]);
             Assert.Equal(new[] { viewModel.DynamicColumnSource[0].ColumnName }, TypeSerializer.DeserializeFromString<string[]>(args["DynamicColumns"]));
         }
@@ -176,16 +176,6 @@ namespace Pegasus.Client.Modules.Protein.Tests
             viewModel.HeaderViewModel.MeasureCommand.Execute();
             viewModel.HeaderViewModel.MeasureCommand.Execute();
             return viewModel;
-        }
-
-        private byte[] StoredBlob(Guid measurementId)
-        {
-            return _host.DataEngine.Experiments.SelectMany(e => e.Measurements).Single(m => m.Id == measurementId).Blob;
-        }
-
-        private static Dictionary<string, string> WorkflowArgs(byte[] blob)
-        {
-            return TypeSerializer.DeserializeFromString<Dictionary<string, string>>((string)blob.DeserializeDictionaryFromBytes()[BlobKeys.WorkflowArgs]);
         }
     }
 }

@@ -44,7 +44,7 @@ namespace Pegasus.Client.Modules.Protein.Tests
             viewModel.HeaderViewModel.BlankCommand.Execute();
             viewModel.HeaderViewModel.MeasureCommand.Execute();
             Assert.Equal(0.5 * 42.75 / 30.59, viewModel.SpectralDataList.Single().AvgConc, 6);
-            var args = WorkflowArgs(StoredBlob(viewModel.SpectralDataList.Single().Id));
+            var args = TestHost.WorkflowArgs(_host.StoredBlob(viewModel.SpectralDataList.Single().Id));
             Assert.Equal(("7.16", "42.75", "30.59", "Ovalbumin"), (args["ExtCoef"], args["MW"], args["E1000"], args["CustomProteinName"]));
 
             _host.Dialogs.Answer<ProteinA280SetupViewModel>("ProteinA280SetupView", setup =>
@@ -96,7 +96,7 @@ namespace Pegasus.Client.Modules.Protein.Tests
             Assert.Equal(1.0 * 10000 / 6.67, viewModel.SpectralDataList[1].Concentration, 3);
             viewModel.ToggleCheckColumnCommand.Execute(viewModel.DynamicColumnSource[1]);
 
-            var args = WorkflowArgs(StoredBlob(viewModel.SpectralDataList[1].Id));
+            var args = TestHost.WorkflowArgs(_host.StoredBlob(viewModel.SpectralDataList[1].Id));
             Assert.Equal("[280,260]", args["proteinlist"]);
             Assert.Equal("UgPerMl", args["ProteinUnit"]);
             Assert.Equal(new[] { "A260/A280" }, TypeSerializer.DeserializeFromString<string[]>(args["DynamicColumns"]));
@@ -227,16 +227,6 @@ namespace Pegasus.Client.Modules.Protein.Tests
             }
 
             return viewModel;
-        }
-
-        private byte[] StoredBlob(Guid measurementId)
-        {
-            return _host.DataEngine.Experiments.SelectMany(e => e.Measurements).Single(m => m.Id == measurementId).Blob;
-        }
-
-        private static Dictionary<string, string> WorkflowArgs(byte[] blob)
-        {
-            return TypeSerializer.DeserializeFromString<Dictionary<string, string>>((string)blob.DeserializeDictionaryFromBytes()[BlobKeys.WorkflowArgs]);
         }
     }
 }

@@ -62,7 +62,7 @@ namespace Pegasus.Client.Modules.Protein.Tests
 
             viewModel.HeaderViewModel.BlankCommand.Execute();
             viewModel.HeaderViewModel.MeasureCommand.Execute();
-            var args = WorkflowArgs(viewModel.AppProcessor.MeasurementTOs.Last().Blob);
+            var args = TestHost.WorkflowArgs(viewModel.AppProcessor.MeasurementTOs.Last().Blob);
             Assert.Equal(("OtherProteinEmw", "True", "330", "True"),
                 (args["SampleType"], args["IsAnalysisCorrectionChecked"], args["AnalysisCorrectionWavelength"], args["IsSlopingDyeCorrectionChecked"]));
             Assert.Equal(("Cy3", "nM"), (args["Dye1"].FromJson<DyeInfo>().Name, args["Dye1"].FromJson<DyeInfo>().Unit));
@@ -121,7 +121,7 @@ namespace Pegasus.Client.Modules.Protein.Tests
             viewModel.SelectedUnit = viewModel.ProteinUnits.Single(u => u.UnitId == ProteinUnitsEnum.UgPerMl);
             Assert.Equal(BsaConcentration * 1000, viewModel.SpectralDataList[1].Concentration, 3);
             viewModel.ToggleCheckColumnCommand.Execute(viewModel.DynamicColumnSource[1]);
-            var args = WorkflowArgs(StoredBlob(viewModel.AppProcessor.MeasurementTOs.Last().Id));
+            var args = TestHost.WorkflowArgs(_host.StoredBlob(viewModel.AppProcessor.MeasurementTOs.Last().Id));
             Assert.Equal("[494]", args["proteinlist"]);
             Assert.Equal("UgPerMl", args["ProteinUnit"]);
             Assert.Equal(new[] { "Dye 1 Abs" }, TypeSerializer.DeserializeFromString<string[]>(args["DynamicColumns"]));
@@ -246,16 +246,6 @@ namespace Pegasus.Client.Modules.Protein.Tests
                 _ui.Pump();
                 answer(setup);
             });
-        }
-
-        private byte[] StoredBlob(Guid measurementId)
-        {
-            return _host.DataEngine.Experiments.SelectMany(e => e.Measurements).Single(m => m.Id == measurementId).Blob;
-        }
-
-        private static Dictionary<string, string> WorkflowArgs(byte[] blob)
-        {
-            return TypeSerializer.DeserializeFromString<Dictionary<string, string>>((string)blob.DeserializeDictionaryFromBytes()[BlobKeys.WorkflowArgs]);
         }
 
         /// <summary>The shell's UI thread: what is posted to it waits until the dispatcher gets to it.</summary>

@@ -4,6 +4,9 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using CommonServiceLocator;
+using DataStorage.Schema;
+using NServiceKit.Text;
+using Pegasus.Common.Utilities;
 using Pegasus.Client.Core.CommonUI.Dialogs;
 using Pegasus.Client.Core.CommonUI.Report;
 using Pegasus.Client.Core.Infrastructure;
@@ -89,6 +92,18 @@ namespace Pegasus.Client.Modules.Protein.Tests
             var viewModel = Container.Resolve<T>();
             ((INavigationAware)viewModel).OnNavigatedTo(new NavigationContext(typeof(T).Name, parameters ?? new NavigationParameters()));
             return viewModel;
+        }
+
+        /// <summary>The data engine's copy of a measurement's blob.</summary>
+        public byte[] StoredBlob(Guid measurementId)
+        {
+            return DataEngine.Experiments.SelectMany(e => e.Measurements).Single(m => m.Id == measurementId).Blob;
+        }
+
+        /// <summary>The settings map stored under "WorkflowArgs" in a blob.</summary>
+        public static Dictionary<string, string> WorkflowArgs(byte[] blob)
+        {
+            return TypeSerializer.DeserializeFromString<Dictionary<string, string>>((string)blob.DeserializeDictionaryFromBytes()[BlobKeys.WorkflowArgs]);
         }
 
         public void Dispose()
