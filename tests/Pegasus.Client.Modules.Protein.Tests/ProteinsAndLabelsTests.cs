@@ -231,8 +231,8 @@ namespace Pegasus.Client.Modules.Protein.Tests
         /// <summary>Opens the measure view on the test's thread, which plays the shell's UI thread, and lets it run what was posted.</summary>
         private ProteinsAndLabelsMeasureViewModel Open(NavigationParameters parameters = null)
         {
-            SynchronizationContext.SetSynchronizationContext(_ui);
             Extensions.UISynchronizationContext = _ui;
+            SynchronizationContext.SetSynchronizationContext(new UiQueue()); // as WPF, another instance than the one captured
             var viewModel = _host.Open<ProteinsAndLabelsMeasureViewModel>(parameters);
             _ui.Pump();
             return viewModel;

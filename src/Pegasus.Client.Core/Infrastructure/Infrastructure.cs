@@ -11,14 +11,25 @@ namespace Pegasus.Client.Core.Infrastructure
 {
     public static class Extensions
     {
-        /// <summary>The UI thread's context, captured by the host at start; null where there is no UI (tests).</summary>
-        public static SynchronizationContext UISynchronizationContext { get; set; }
+        private static SynchronizationContext _uiSynchronizationContext;
+        private static Thread _uiThread;
+
+        /// <summary>The UI thread's context, captured by the host at start on that thread; null where there is no UI (tests).</summary>
+        public static SynchronizationContext UISynchronizationContext
+        {
+            get => _uiSynchronizationContext;
+            set
+            {
+                _uiSynchronizationContext = value;
+                _uiThread = Thread.CurrentThread;
+            }
+        }
 
         /// <summary>Runs the action on the UI thread: at once when called there or when there is no UI, else posted.</summary>
         public static void RunOnUI(Action action)
         {
             var context = UISynchronizationContext;
-            if (context == null || context == SynchronizationContext.Current)
+            if (context == null || Thread.CurrentThread == _uiThread)
             {
                 action();
             }
