@@ -22,9 +22,9 @@ namespace Pegasus.Client.Core.ViewObjects
             get => _tbValue;
             set
             {
-                if (SetProperty(ref _tbValue, value) && value.HasValue)
+                if (SetProperty(ref _tbValue, value))
                 {
-                    Hz = (int)value.Value;
+                    Hz = (int?)value;
                 }
             }
         }
@@ -34,7 +34,7 @@ namespace Pegasus.Client.Core.ViewObjects
             get => _hz;
             set
             {
-                if (SetProperty(ref _hz, value) && value.HasValue)
+                if (SetProperty(ref _hz, value))
                 {
                     TbValue = value;
                 }
