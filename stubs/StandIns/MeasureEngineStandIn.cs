@@ -288,13 +288,16 @@ namespace Pegasus.StandIns
                 results["StandardIndex"] = settings.StandardIndex;
                 results["ReplicateIndex"] = settings.ReplicateIndex;
                 var standard = standards.FirstOrDefault(s => s.StandardId == settings.StandardIndex);
-                if (standard != null)
+                if (standard != null && curveType == ColorimetricsCurveType.Interpolation)
                 {
-                    standard.ReplicateAbsorbances.Add(absorbance);
-                    if (curveType == ColorimetricsCurveType.Interpolation)
-                    {
-                        standard.ReplicateAbsorbances = new List<double> { standard.ReplicateAbsorbances.Average() };
-                    }
+                    // Interpolation keeps one absorbance a standard: the mean of the replicates so far, this one included.
+                    var replicates = settings.ReplicateIndex;
+                    var mean = standard.ReplicateAbsorbances.FirstOrDefault();
+                    standard.ReplicateAbsorbances = new List<double> { (mean * (replicates - 1) + absorbance) / replicates };
+                }
+                else
+                {
+                    standard?.ReplicateAbsorbances.Add(absorbance);
                 }
             }
             else
