@@ -4,9 +4,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using DataStorage.Schema;
+using NServiceKit.Text;
 using Pegasus.Backend.Core.DataObjects;
 using Pegasus.Client.Core.Infrastructure;
 using Pegasus.Client.Core.Messaging;
+using Pegasus.Client.Core.ViewObjects;
 using Pegasus.Common.Contracts.DataEngine;
 using Pegasus.Common.Contracts.Instrument.TransferObjects;
 using Pegasus.Common.Utilities;
@@ -25,6 +28,8 @@ namespace Pegasus.StandIns
         public string ApplicationType { get; set; }
 
         public bool IsEnded { get; set; }
+
+        public DateTime EndedAt { get; set; }
 
         public List<MeasurementTO> Measurements { get; set; } = new List<MeasurementTO>();
     }
@@ -83,6 +88,7 @@ namespace Pegasus.StandIns
             if (experiment != null)
             {
                 experiment.IsEnded = true;
+                experiment.EndedAt = DateTime.Now;
             }
         }
 
@@ -109,7 +115,30 @@ namespace Pegasus.StandIns
         public void QueryColorimetricsStandardData()
         {
             Reply(() => _eventAggregator.GetEvent<PubSubEvent<IColorimetricsStandardDataQueryEvent>>()
-                .Publish(new StandardDataQueryResponse { IsSucceeded = true, StandardDatas = _standardCurves.ToList() }));
+                .Publish(new StandardDataQueryResponse { IsSucceeded = true, StandardDatas = _standardCurves.Concat(MeasuredCurves()).ToList() }));
+        }
+
+        /// <summary>The standard curve of each ended colorimetric experiment: the standards that its last standard stored.</summary>
+        private IEnumerable<ColorimetricsStandardData> MeasuredCurves()
+        {
+            foreach (var experiment in Experiments.Where(e => e.IsEnded && e.Application == "Colorimetrics"))
+            {
+                var blob = experiment.Measurements.LastOrDefault(m => m.MeasurementType == "Standard")?.Blob.DeserializeDictionaryFromBytes();
+                if (blob == null)
+                {
+                    continue;
+                }
+
+                var args = TypeSerializer.DeserializeFromString<Dictionary<string, string>>((string)blob[BlobKeys.WorkflowArgs]);
+                yield return new ColorimetricsStandardData
+                {
+                    ExperimentId = experiment.Id,
+                    StandardDataName = $"{experiment.ApplicationType} curve ({experiment.EndedAt:g})",
+                    Location = args["BeamPath"],
+                    CreationDate = experiment.EndedAt,
+                    StandardDataInfos = ((string)blob[BlobKeys.Standards]).FromJson<List<StandardDataInfo>>()
+                };
+            }
         }
 
         public void QueryMeasurements(Guid experimentId)

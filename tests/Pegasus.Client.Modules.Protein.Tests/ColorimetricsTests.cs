@@ -110,31 +110,29 @@ namespace Pegasus.Client.Modules.Protein.Tests
         }
 
         [Fact]
-        public void LoadedStandardsOfTheHeadersLocationMeasureTheSamples()
+        public void AStandardCurveMeasuredInAnEndedExperimentIsLoadedInTheNextAndMeasuresItsSamples()
         {
-            _host.WriteSpectrum("blank", w => 0.05);
-            _host.WriteSpectrum("01", w => 0.65);
+            MeasureStandardsAndSamples(ColorimetricsCurveType.Linear).HeaderViewModel.EndExperimentCommand.Execute();
+            _host.WriteSpectrum("00", w => 0.05 + 0.10 + (w - 562) / 1000); // the next file again, as Sample 1 of the ended experiment
             var loads = new LoadStandardsDialog(_host);
             _host.Container.RegisterInstance<IDialogService>(loads);
             var viewModel = Open("ProteinBCA");
-            viewModel.HeaderViewModel.Location = MeasurementLocation.Cuvette;
 
             viewModel.ReStandardCommand.Execute();
 
-            Assert.Equal("Cuvette", loads.Location);
+            Assert.Equal("Pedestal", loads.Location);
+            Assert.StartsWith("ProteinBCA curve", loads.Loaded.StandardDataName);
             Assert.Equal(ColorimetricsCurveType.Linear, viewModel.SelectedCurveType);
             Assert.Equal(2, viewModel.SelectedReplicates);
-            Assert.Equal(4, viewModel.SelectedStandardAmount);
-            Assert.Equal(new[] { 0, 0.25, 0.5, 1.0, 2.0 }, viewModel.StandardConcentrations.Select(s => s.Concentration));
-            Assert.Equal(10, viewModel.CurveModel.Series.OfType<ScatterSeries>().Single(s => s.Title == "Standards").Points.Count);
+            Assert.Equal(2, viewModel.SelectedStandardAmount);
+            Assert.Equal(new[] { 0, 1.0, 2.0 }, viewModel.StandardConcentrations.Select(s => s.Concentration));
             Assert.True(viewModel.HeaderViewModel.MeasureCommand.CanExecute());
 
             viewModel.HeaderViewModel.BlankCommand.Execute();
             viewModel.HeaderViewModel.MeasureCommand.Execute();
 
             Assert.Equal("Sample 1", viewModel.SpectralDataList.Single().SampleName);
-            Assert.Equal(0.684727, viewModel.SpectralDataList.Single().AvgConc, 5); // the cuvette curve's least squares at 0.6
-            Assert.Empty(_host.Dialogs.Opened);
+            Assert.Equal(0.535469, viewModel.SpectralDataList.Single().AvgConc, 5);
         }
 
         [Fact]
@@ -283,7 +281,7 @@ namespace Pegasus.Client.Modules.Protein.Tests
 
         /// <summary>
         /// The load-standards dialog as the processor sees it (its view model needs WPF): takes the "Location" parameter,
-        /// picks the data engine's stored curve of that location and returns it under "SelectedStandards" with OK.
+        /// picks the data engine's newest stored curve of that location and returns it under "SelectedStandards" with OK.
         /// Any other dialog goes to the test dialog service.
         /// </summary>
         private sealed class LoadStandardsDialog : IDialogService
@@ -296,6 +294,8 @@ namespace Pegasus.Client.Modules.Protein.Tests
             }
 
             public string Location { get; private set; }
+
+            public ColorimetricsStandardData Loaded { get; private set; }
 
             public void Show(string name, IDialogParameters parameters, Action<IDialogResult> callback)
             {
@@ -317,7 +317,8 @@ namespace Pegasus.Client.Modules.Protein.Tests
                 _host.EventAggregator.GetEvent<PubSubEvent<IColorimetricsStandardDataQueryEvent>>().Subscribe(take);
                 _host.DataEngine.QueryColorimetricsStandardData();
                 _host.EventAggregator.GetEvent<PubSubEvent<IColorimetricsStandardDataQueryEvent>>().Unsubscribe(take);
-                callback(new DialogResult(ButtonResult.OK, new DialogParameters { { "SelectedStandards", stored.Single(s => s.Location == location) } }));
+                Loaded = stored.Where(s => s.Location == location).OrderByDescending(s => s.CreationDate).First();
+                callback(new DialogResult(ButtonResult.OK, new DialogParameters { { "SelectedStandards", Loaded } }));
             }
         }
     }
