@@ -37,9 +37,15 @@ namespace Pegasus.Client.Core.CommonUI.Report
         {
             var text = new StringBuilder();
             text.AppendLine(string.Join("\t", new[] { "Sample", "Concentration" }.Concat(_wavelengths.Select(w => $"A{w}"))));
-            foreach (var data in measurementTos.Select(m => m.ToSpectralData()))
+            var rows = measurementTos.Select(m => m.ToSpectralData()).ToList();
+            // The table shows every row in the unit of the experiment's settings, which the last measurement holds.
+            var unit = DomainHelper.GetProteinUnitById(rows.Last().ConcUnit);
+            foreach (var (measurementTo, data) in measurementTos.Zip(rows))
             {
-                var cells = new List<string> { data.SampleName, $"{data.Concentration:F3} {DomainHelper.GetProteinUnitById(data.ConcUnit).Name}" };
+                var concentration = measurementTo.MeasurementType == "Standard"
+                    ? measurementTo.ToColorimetricsSpetralData().StandardDataInfo.Concentration
+                    : data.AvgConc * unit.Factor;
+                var cells = new List<string> { data.SampleName, $"{concentration:F3} {unit.Name}" };
                 foreach (var wavelength in _wavelengths)
                 {
                     VectorTools.ExtractElement(data.DataVector, wavelength, out var absorbance);
