@@ -53,6 +53,7 @@ namespace Pegasus.Client.Modules.Protein
         private DelegateCommand<DynamicColumn> _toggleCheckColumnCommand;
 
         private DelegateCommand _showHelpDialogCommand;
+        private DelegateCommand _reStandardCommand;
 
         public ColorimetricsMeasureViewModel(IMeasureEngineClient measureEngineClient, IRegionManager regionManager,
             IEventAggregator eventAggregator, IDialogService dialogService, IDataEngineClient dataEngineClient):
@@ -287,7 +288,11 @@ namespace Pegasus.Client.Modules.Protein
             set => SetProperty(ref _deleteWavelengthCommand, value);
         }
 
-        public DelegateCommand ReStandardCommand { get; set; }
+        public DelegateCommand ReStandardCommand
+        {
+            get => _reStandardCommand;
+            set => SetProperty(ref _reStandardCommand, value);
+        }
 
         public override void UpdateExperimentWithHistoryData(List<MeasurementTO> measurementTos)
         {
