@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Windows;
 using Prism.Services.Dialogs;
 
@@ -16,5 +17,12 @@ namespace ProteinShell
         }
 
         public IDialogResult Result { get; set; }
+
+        /// <summary>Only the dialog's own buttons close it: its callback needs the parameters that they return.</summary>
+        protected override void OnClosing(CancelEventArgs e)
+        {
+            e.Cancel = Result == null;
+            base.OnClosing(e);
+        }
     }
 }
