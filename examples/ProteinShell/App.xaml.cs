@@ -1,8 +1,11 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Threading;
 using System.Windows;
 using CommonServiceLocator;
 using NanoDropOne.Clients.Core.Interfaces.Security;
+using Pegasus.Client.Core.CommonUI.Report;
 using Pegasus.Client.Core.Infrastructure;
 using Pegasus.Client.Core.Infrastructure.Services;
 using Pegasus.Client.Core.Messaging;
@@ -27,6 +30,8 @@ namespace ProteinShell
             base.OnStartup(e);
 
             Extensions.UISynchronizationContext = SynchronizationContext.Current;
+            ConfigurationData.HelpFolder = Path.Combine(AppContext.BaseDirectory, "Help");
+            TextReportTemplate.ShowReport = path => Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
 
             var container = new UnityContainerExtension();
             ServiceLocator.SetLocatorProvider(() => new UnityServiceLocatorAdapter(container.Instance));

@@ -19,7 +19,7 @@ namespace Pegasus.Client.Core.CommonUI.Report
         void ViewReportTemplate(List<MeasurementTO> measurementTos);
     }
 
-    /// <summary>Writes a plain-text report of the measurements to a file and says where.</summary>
+    /// <summary>Writes a plain-text report of the measurements to a file, says where and has the host show it.</summary>
     public class TextReportTemplate : IReportTemplate
     {
         private List<int> _wavelengths = new List<int>();
@@ -27,6 +27,9 @@ namespace Pegasus.Client.Core.CommonUI.Report
         public string ReportFolder { get; set; } = Path.Combine(Path.GetTempPath(), "PegasusReports");
 
         public string ReportPath { get; private set; }
+
+        /// <summary>How the host shows a written report to the user; null where nobody looks (tests).</summary>
+        public static Action<string> ShowReport { get; set; }
 
         public void SetAbsorbanceWavelengths(List<int> wavelengths)
         {
@@ -59,6 +62,7 @@ namespace Pegasus.Client.Core.CommonUI.Report
             ReportPath = Path.Combine(ReportFolder, $"{measurementTos.First().AppTypeSearchable}-{DateTime.Now:yyyyMMdd-HHmmss-fff}.txt");
             File.WriteAllText(ReportPath, text.ToString());
             CommonLogger.GetCurrent(GetType()).LogInformation($"Report written to {ReportPath}");
+            ShowReport?.Invoke(ReportPath);
         }
     }
 }
