@@ -39,21 +39,14 @@ namespace Prism.Commands
     public class DelegateCommand<T> : DelegateCommandBase
     {
         private readonly Action<T> _executeMethod;
-        private readonly Func<T, bool> _canExecuteMethod;
 
         public DelegateCommand(Action<T> executeMethod)
-            : this(executeMethod, _ => true)
-        {
-        }
-
-        public DelegateCommand(Action<T> executeMethod, Func<T, bool> canExecuteMethod)
         {
             _executeMethod = executeMethod;
-            _canExecuteMethod = canExecuteMethod;
         }
 
         public void Execute(T parameter) => _executeMethod(parameter);
-        public bool CanExecute(T parameter) => _canExecuteMethod(parameter);
+        public bool CanExecute(T parameter) => true;
         protected override void Execute(object parameter) => Execute(parameter == null ? default(T) : (T)parameter);
         protected override bool CanExecute(object parameter) => CanExecute(parameter == null ? default(T) : (T)parameter);
     }

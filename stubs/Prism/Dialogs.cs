@@ -11,22 +11,16 @@ namespace Prism.Services.Dialogs
 {
     public enum ButtonResult
     {
-        Abort = 3,
         Cancel = 2,
-        Ignore = 5,
         No = 7,
         None = 0,
-        OK = 1,
-        Retry = 4,
-        Yes = 6
+        OK = 1
     }
 
     public interface IDialogParameters
     {
         void Add(string key, object value);
         bool ContainsKey(string key);
-        int Count { get; }
-        IEnumerable<string> Keys { get; }
         T GetValue<T>(string key);
         bool TryGetValue<T>(string key, out T value);
     }

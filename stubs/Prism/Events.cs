@@ -33,29 +33,26 @@ namespace Prism.Events
 
     public class SubscriptionToken
     {
-        public Guid Id { get; } = Guid.NewGuid();
     }
 
     public class PubSubEvent<TPayload> : EventBase
     {
-        private readonly List<KeyValuePair<SubscriptionToken, Action<TPayload>>> _subscriptions =
-            new List<KeyValuePair<SubscriptionToken, Action<TPayload>>>();
+        private readonly List<Action<TPayload>> _subscriptions = new List<Action<TPayload>>();
 
         public SubscriptionToken Subscribe(Action<TPayload> action)
         {
-            SubscriptionToken token = new SubscriptionToken();
             lock (_subscriptions)
             {
-                _subscriptions.Add(new KeyValuePair<SubscriptionToken, Action<TPayload>>(token, action));
+                _subscriptions.Add(action);
             }
-            return token;
+            return new SubscriptionToken();
         }
 
         public void Unsubscribe(Action<TPayload> subscriber)
         {
             lock (_subscriptions)
             {
-                int index = _subscriptions.FindIndex(s => s.Value.Equals(subscriber));
+                int index = _subscriptions.FindIndex(s => s.Equals(subscriber));
                 if (index >= 0)
                 {
                     _subscriptions.RemoveAt(index);
@@ -65,14 +62,14 @@ namespace Prism.Events
 
         public void Publish(TPayload payload)
         {
-            KeyValuePair<SubscriptionToken, Action<TPayload>>[] snapshot;
+            Action<TPayload>[] snapshot;
             lock (_subscriptions)
             {
                 snapshot = _subscriptions.ToArray();
             }
-            foreach (KeyValuePair<SubscriptionToken, Action<TPayload>> subscription in snapshot)
+            foreach (Action<TPayload> subscription in snapshot)
             {
-                subscription.Value(payload);
+                subscription(payload);
             }
         }
     }

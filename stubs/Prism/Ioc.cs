@@ -8,7 +8,6 @@ namespace Prism.Ioc
     public interface IContainerProvider
     {
         T Resolve<T>();
-        T Resolve<T>(string name);
         object Resolve(Type type);
         object Resolve(Type type, string name);
     }
@@ -20,7 +19,6 @@ namespace Prism.Ioc
         IContainerRegistry Register<TFrom, TTo>() where TTo : TFrom;
         IContainerRegistry Register<TFrom, TTo>(string name) where TTo : TFrom;
         IContainerRegistry Register(Type from, Type to, string name);
-        bool IsRegistered<T>();
     }
 
     public interface IContainerExtension : IContainerProvider, IContainerRegistry

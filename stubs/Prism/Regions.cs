@@ -31,16 +31,13 @@ namespace Prism.Regions
 
     public class NavigationResult
     {
-        public NavigationResult(NavigationContext context, bool? result, Exception error = null)
+        public NavigationResult(NavigationContext context, Exception error = null)
         {
             Context = context;
-            Result = result;
             Error = error;
         }
 
         public NavigationContext Context { get; }
-
-        public bool? Result { get; }
 
         public Exception Error { get; }
     }
@@ -148,7 +145,6 @@ namespace Prism.Regions
     public interface IRegionCollection : IEnumerable<IRegion>
     {
         IRegion this[string regionName] { get; }
-        bool ContainsRegionWithName(string regionName);
         void Add(IRegion region);
     }
 
@@ -173,14 +169,6 @@ namespace Prism.Regions
                     }
                     return region;
                 }
-            }
-        }
-
-        public bool ContainsRegionWithName(string regionName)
-        {
-            lock (_regions)
-            {
-                return _regions.Any(r => r.Name == regionName);
             }
         }
 
@@ -211,7 +199,6 @@ namespace Prism.Regions
     {
         IRegionCollection Regions { get; }
         void RequestNavigate(string regionName, string source, Action<NavigationResult> navigationCallback, NavigationParameters navigationParameters);
-        void RequestNavigate(string regionName, string source, NavigationParameters navigationParameters);
     }
 
     public class RegionManager : IRegionManager
@@ -227,7 +214,7 @@ namespace Prism.Regions
 
         public IRegionCollection Regions { get; }
 
-        public object GetViewModel(object view)
+        private object GetViewModel(object view)
         {
             if (view == null)
             {
@@ -237,11 +224,6 @@ namespace Prism.Regions
         }
 
         internal static object GetDataContext(object view) => view?.GetType().GetProperty("DataContext")?.GetValue(view);
-
-        public void RequestNavigate(string regionName, string source, NavigationParameters navigationParameters)
-        {
-            RequestNavigate(regionName, source, null, navigationParameters);
-        }
 
         public void RequestNavigate(string regionName, string source, Action<NavigationResult> navigationCallback, NavigationParameters navigationParameters)
         {
@@ -278,12 +260,12 @@ namespace Prism.Regions
                 {
                     throw;
                 }
-                callback(new NavigationResult(context, false, ex));
+                callback(new NavigationResult(context, ex));
                 return;
             }
             if (result.HasValue)
             {
-                callback?.Invoke(new NavigationResult(context, result.Value));
+                callback?.Invoke(new NavigationResult(context));
             }
         }
 

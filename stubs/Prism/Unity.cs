@@ -10,13 +10,8 @@ namespace Prism.Unity
     public class UnityContainerExtension : IContainerExtension
     {
         public UnityContainerExtension()
-            : this(new UnityContainer())
         {
-        }
-
-        public UnityContainerExtension(IUnityContainer container)
-        {
-            Instance = container;
+            Instance = new UnityContainer();
             Instance.RegisterInstance<IContainerExtension>(this);
             Instance.RegisterInstance<IContainerProvider>(this);
             Instance.RegisterInstance<IContainerRegistry>(this);
@@ -54,9 +49,7 @@ namespace Prism.Unity
             return this;
         }
 
-        public bool IsRegistered<T>() => Instance.IsRegistered(typeof(T));
         public T Resolve<T>() => (T)Resolve(typeof(T), null);
-        public T Resolve<T>(string name) => (T)Resolve(typeof(T), name);
         public object Resolve(Type type) => Resolve(type, null);
         public object Resolve(Type type, string name) => Instance.Resolve(type, name);
     }

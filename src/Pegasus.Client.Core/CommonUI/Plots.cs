@@ -73,8 +73,7 @@ namespace Pegasus.Client.Core.CommonUI.PlotHelper
             return new CustomMethodParametersInfo
             {
                 MethodName = applicationSubType,
-                CurveType = curveType.ToString(),
-                ConcentrationUnit = DomainHelper.GetProteinUnitById(unit).Name
+                CurveType = curveType.ToString()
             };
         }
     }

@@ -7,8 +7,6 @@ namespace DataStorage.SharedObjects
         public string MethodName { get; set; }
 
         public string CurveType { get; set; }
-
-        public string ConcentrationUnit { get; set; }
     }
 }
 
