@@ -7,6 +7,7 @@ using DataVectorOperations;
 using Microsoft.Extensions.Logging;
 using Pegasus.Client.Core.Domain;
 using Pegasus.Client.Core.Domain.DataExtraction;
+using Pegasus.Client.Core.ViewObjects;
 using Pegasus.Common.Contracts.Instrument.TransferObjects;
 using Pegasus.Common.Utilities;
 
@@ -40,13 +41,14 @@ namespace Pegasus.Client.Core.CommonUI.Report
         {
             var text = new StringBuilder();
             text.AppendLine(string.Join("\t", new[] { "Sample", "Concentration" }.Concat(_wavelengths.Select(w => $"A{w}"))));
-            var rows = measurementTos.Select(m => m.ToSpectralData()).ToList();
+            var rows = measurementTos
+                .Select(m => m.MeasurementType == "Standard" ? m.ToColorimetricsSpetralData() : m.ToSpectralData()).ToList();
             // The table shows every row in the unit of the experiment's settings, which the last measurement holds.
             var unit = DomainHelper.GetProteinUnitById(rows.Last().ConcUnit);
-            foreach (var (measurementTo, data) in measurementTos.Zip(rows))
+            foreach (var data in rows)
             {
-                var concentration = measurementTo.MeasurementType == "Standard"
-                    ? measurementTo.ToColorimetricsSpetralData().StandardDataInfo.Concentration
+                var concentration = data is ColorimetricsSpectralData { IsStandard: true } standard
+                    ? standard.StandardDataInfo.Concentration
                     : data.AvgConc * unit.Factor;
                 var cells = new List<string> { data.SampleName, $"{concentration:F3} {unit.Name}" };
                 foreach (var wavelength in _wavelengths)
