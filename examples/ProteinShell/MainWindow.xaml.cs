@@ -44,7 +44,12 @@ namespace ProteinShell
         {
             var mainView = _regionManager.Regions[MainRegion].ActiveViews.FirstOrDefault();
             MainRegionContent.Content = mainView;
-            Header.DataContext = mainView == null ? null : ((FrameworkElement)mainView).DataContext;
+            // Activating a view removes the old one first: the header keeps its view model until the next one takes its place,
+            // so that its unit box never writes a null into the view model being left.
+            if (mainView != null)
+            {
+                Header.DataContext = ((FrameworkElement)mainView).DataContext;
+            }
 
             ContaminationRegionContent.Content = _regionManager.Regions[ContaminationRegion].ActiveViews.FirstOrDefault();
         }
