@@ -10,6 +10,7 @@ using Pegasus.Common.Constants;
 using Pegasus.Common.Contracts.AnalysisEngine;
 using Pegasus.Common.Utilities;
 using Prism.Regions;
+using Unity;
 using Xunit;
 
 namespace Pegasus.Client.Modules.Protein.Tests
@@ -123,13 +124,27 @@ namespace Pegasus.Client.Modules.Protein.Tests
         }
 
         [Fact]
-        public void ContaminantAnalysisOpensOnlyWhileItsRegionIsEmpty()
+        public void ContaminantAnalysisOpensOnlyWhileItsRegionIsEmptyAndTheButtonIsAskedAgainWhenItEntersAndLeaves()
         {
             var viewModel = MeasureBsa(Spectra.Reference(1.0, 0.5));
+            _host.Container.Instance.RegisterType<object, AnalysisView>("ProteinAcclaroContaminantAnalysisView");
+            var raised = 0;
+            viewModel.ShowContaminationCommand.CanExecuteChanged += (sender, e) => raised++;
 
             Assert.True(viewModel.ShowContaminationCommand.CanExecute());
-            viewModel.RegionManager.Regions["ContaminationRegion"].Add(new object());
+            viewModel.ShowContaminationCommand.Execute();
+            Assert.IsType<AnalysisView>(viewModel.RegionManager.Regions["ContaminationRegion"].ActiveViews.Single());
             Assert.False(viewModel.ShowContaminationCommand.CanExecute());
+            Assert.Equal(1, raised);
+
+            viewModel.RegionManager.Regions["ContaminationRegion"].RemoveAll(); // what the analysis' Back does
+            Assert.True(viewModel.ShowContaminationCommand.CanExecute());
+            Assert.Equal(2, raised);
+        }
+
+        /// <summary>Lands the navigation to the contaminant analysis without its WPF view.</summary>
+        private class AnalysisView
+        {
         }
 
         [Fact]

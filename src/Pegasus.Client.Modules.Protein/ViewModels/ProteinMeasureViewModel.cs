@@ -38,6 +38,7 @@ namespace Pegasus.Client.Modules.Protein
 
             ShowHelpDialogCommand = new DelegateCommand(ShowHelpDialog);
             ShowContaminationCommand = new DelegateCommand(ShowContaminationView, CanShowContaminationView);
+            RegionManager.Regions["ContaminationRegion"].Views.CollectionChanged += (sender, e) => ShowContaminationCommand.RaiseCanExecuteChanged();
             InitWavelengths();
         }
 
