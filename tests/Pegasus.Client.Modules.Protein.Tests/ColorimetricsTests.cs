@@ -209,9 +209,13 @@ namespace Pegasus.Client.Modules.Protein.Tests
             viewModel.HeaderViewModel.PrintCommand.Execute();
             var report = File.ReadAllLines(_host.Report.ReportPath);
             Assert.Equal("Sample\tConcentration\tA600", report[0]);
-            Assert.StartsWith("Standard 0.1\t", report[1]);
+            Assert.Equal("Standard 1.1\t1.000 mg/mL\t0.228", report[3]);
             Assert.Equal("Sample 1\t0.535 mg/mL\t0.138", report[7]);
             Assert.Equal("Sample 2\t1.531 mg/mL\t0.288", report[8]);
+            viewModel.SelectedUnit = viewModel.ProteinUnits.Single(u => u.UnitId == ProteinUnitsEnum.UgPerMl);
+            viewModel.HeaderViewModel.PrintCommand.Execute();
+            report = File.ReadAllLines(_host.Report.ReportPath);
+            Assert.Equal(("Standard 1.1\t1000.000 µg/mL\t0.228", "Sample 1\t535.469 µg/mL\t0.138"), (report[3], report[7]));
 
             viewModel.HeaderViewModel.EndExperimentCommand.Execute();
             var end = _host.Dialogs.Opened.Last();

@@ -47,9 +47,9 @@ namespace Pegasus.Client.Core.CommonUI.Report
             var unit = DomainHelper.GetProteinUnitById(rows.Last().ConcUnit);
             foreach (var data in rows)
             {
-                var concentration = data is ColorimetricsSpectralData { IsStandard: true } standard
+                var concentration = (data is ColorimetricsSpectralData { IsStandard: true } standard
                     ? standard.StandardDataInfo.Concentration
-                    : data.AvgConc * unit.Factor;
+                    : data.AvgConc) * unit.Factor;
                 var cells = new List<string> { data.SampleName, $"{concentration:F3} {unit.Name}" };
                 foreach (var wavelength in _wavelengths)
                 {
