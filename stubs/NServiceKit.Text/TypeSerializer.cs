@@ -5,13 +5,6 @@ namespace NServiceKit.Text
     {
         public static string SerializeToString<T>(T value)
         {
-            // A value that is already a string is returned as it is: the view models store a serialized map
-            // under "WorkflowArgs" and read it back as a map.
-            if (value is string text)
-            {
-                return text;
-            }
-
             return ServiceStack.Text.TypeSerializer.SerializeToString(value);
         }
 

@@ -468,7 +468,7 @@ namespace Pegasus.Client.Modules.Protein
                 return;
 
             workflowString = TypeSerializer.SerializeToString(dic);
-            result["WorkflowArgs"] = TypeSerializer.SerializeToString(workflowString);
+            result["WorkflowArgs"] = workflowString;
             sampleMeasurementTO.Blob = result.SerializeToBytes();
             DataEngineClient.UpdateMeasurementBlobData(sampleMeasurementTO.Id, result);
         }

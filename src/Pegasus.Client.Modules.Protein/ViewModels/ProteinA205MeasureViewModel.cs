@@ -492,7 +492,7 @@ namespace Pegasus.Client.Modules.Protein
 
             // Update experiment blob to server
             workflowArgs = TypeSerializer.SerializeToString(workflowArgsDic);
-            dictionary["WorkflowArgs"] = TypeSerializer.SerializeToString(workflowArgs);
+            dictionary["WorkflowArgs"] = workflowArgs;
             measurementTo.Blob = dictionary.SerializeToBytes();
             DataEngineClient.UpdateMeasurementBlobData(measurementTo.Id, dictionary);
         }

@@ -309,7 +309,7 @@ namespace Pegasus.Client.Modules.Protein
             if (!needRepickup) return;
 
             workflowArgument = NServiceKit.Text.TypeSerializer.SerializeToString(contentDictionary);
-            rtDic["WorkflowArgs"] = NServiceKit.Text.TypeSerializer.SerializeToString(workflowArgument);
+            rtDic["WorkflowArgs"] = workflowArgument;
             measurementTo.Blob = rtDic.SerializeToBytes();
 
             DataEngineClient.UpdateMeasurementBlobData(measurementTo.Id, rtDic);

@@ -322,7 +322,7 @@ namespace Pegasus.Client.Modules.Protein
                 return;
             }
             wfArgsSerialized = TypeSerializer.SerializeToString(workflowArgs);
-            dictionary["WorkflowArgs"] = TypeSerializer.SerializeToString(wfArgsSerialized);
+            dictionary["WorkflowArgs"] = wfArgsSerialized;
             lastMeasurementTo.Blob = SerializationExtension.SerializeToBytes(dictionary);
             base.DataEngineClient.UpdateMeasurementBlobData(lastMeasurementTo.Id, dictionary);
         }
