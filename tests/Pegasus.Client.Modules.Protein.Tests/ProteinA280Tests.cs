@@ -58,6 +58,10 @@ namespace Pegasus.Client.Modules.Protein.Tests
             Assert.Equal("OtherProteinE1", viewModel.ApplicationType);
             viewModel.HeaderViewModel.MeasureCommand.Execute();
             Assert.Equal(0.5 * 10 / 11.8, viewModel.SpectralDataList[1].AvgConc, 6);
+
+            _host.Dialogs.Answer<ProteinA280SetupViewModel>("ProteinA280SetupView", setup => { }, null);
+            viewModel.HeaderViewModel.SetupCommand.Execute();
+            Assert.Equal("OtherProteinE1", viewModel.ApplicationType);
         }
 
         [Fact]

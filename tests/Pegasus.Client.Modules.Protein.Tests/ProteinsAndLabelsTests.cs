@@ -80,6 +80,10 @@ namespace Pegasus.Client.Modules.Protein.Tests
             });
             viewModel.HeaderViewModel.SetupCommand.Execute();
             Assert.Equal(("LgG", false, false), (viewModel.ApplicationType, viewModel.IsAnalysisCorrectionChecked, viewModel.IsSlopingDyeCorrectionChecked));
+
+            _host.Dialogs.Answer<ProteinsAndLabelsSetupViewModel>("ProteinsAndLabelsSetupView", setup => { }, null);
+            viewModel.HeaderViewModel.SetupCommand.Execute();
+            Assert.Equal("LgG", viewModel.ApplicationType);
         }
 
         [Fact]

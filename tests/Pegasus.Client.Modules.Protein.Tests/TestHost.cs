@@ -142,7 +142,10 @@ namespace Pegasus.Client.Modules.Protein.Tests
         public List<(string Name, IDialogParameters Parameters, object ViewModel)> Opened { get; } =
             new List<(string Name, IDialogParameters Parameters, object ViewModel)>();
 
-        /// <summary>How the user answers the next openings of a dialog: set properties, then OK ("true") or Cancel ("false").</summary>
+        /// <summary>
+        /// How the user answers the next openings of a dialog: set properties, then OK ("true"), Cancel ("false"),
+        /// or null to close the window, which returns no parameters.
+        /// </summary>
         public void Answer<TViewModel>(string name, Action<TViewModel> answer, string button = "true")
         {
             _answers[name] = viewModel =>
@@ -165,8 +168,12 @@ namespace Pegasus.Client.Modules.Protein.Tests
             IDialogResult result = null;
             viewModel.RequestClose += r => result = r;
             var button = _answers.TryGetValue(name, out var answer) ? answer(viewModel) : "true";
-            viewModel.CloseDialogCommand.Execute(button);
-            callback?.Invoke(result);
+            if (button != null)
+            {
+                viewModel.CloseDialogCommand.Execute(button);
+            }
+
+            callback?.Invoke(result ?? new DialogResult());
         }
     }
 }

@@ -87,7 +87,7 @@ namespace Pegasus.Client.Modules.Protein
                     ConcreteViewModel.BaselineCorrectionWavelength = wavelength;
                 }
 
-                switch (protienType.Type)
+                switch (protienType?.Type)
                 {
                     case ProteinTypeEnum.ProteinA280:
                         ConcreteViewModel.ApplicationType = "Abs";

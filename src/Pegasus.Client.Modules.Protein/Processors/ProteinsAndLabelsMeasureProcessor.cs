@@ -114,7 +114,7 @@ namespace Pegasus.Client.Modules.Protein
                         ConcreteViewModel.DyeUnit2 = dyeUnit2;
                     }
 
-                    switch (pro.Type)
+                    switch (pro?.Type)
                     {
                         case ProteinTypeEnum.Abs:
                             ConcreteViewModel.ApplicationType = "Abs";
