@@ -117,6 +117,9 @@ namespace Pegasus.Client.Modules.Protein.Tests
             var loads = new LoadStandardsDialog(_host);
             _host.Container.RegisterInstance<IDialogService>(loads);
             var viewModel = Open("ProteinBCA");
+            _host.Dialogs.Answer<ColorimetricsSetupViewModel>(SetupView, setup => setup.StandardConcentrations[1].Concentration = 1.0, "false");
+            viewModel.HeaderViewModel.SetupCommand.Execute();
+            Assert.False(viewModel.HeaderViewModel.MeasureCommand.CanExecute());
 
             viewModel.ReStandardCommand.Execute();
 

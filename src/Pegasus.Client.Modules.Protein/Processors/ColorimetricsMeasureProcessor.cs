@@ -53,7 +53,9 @@ namespace Pegasus.Client.Modules.Protein
         {
             IsSetupCompleted = false;
             ShowColorimetricsSetupView(false);
-            IsSetupCompleted = true;
+
+            // A cancelled first setup leaves the reference standard alone, and a curve needs one more.
+            IsSetupCompleted = ConcreteViewModel.StandardConcentrations.Count > 1;
         }
 
         public override bool SendBlankMeasureCommand()
