@@ -77,7 +77,7 @@ namespace Pegasus.Client.Modules.Protein
                 Color.FromRgb(204, 204, 0),
                 Color.FromRgb(246, 62, 0),
                 Color.FromRgb(178, 102, 255),
-                Color.FromRgb(204, 204, 0),
+                Color.FromRgb(0, 153, 204),
             };
         }
 
@@ -92,6 +92,8 @@ namespace Pegasus.Client.Modules.Protein
 
                 if (selectedItems == null || selectedItems.Count == 0)
                 {
+                    SelectedSpectralDataList.Clear();
+                    UpdatePlotViewsOnSelectionChanged();
                     return;
                 }
 
@@ -161,14 +163,14 @@ namespace Pegasus.Client.Modules.Protein
                     SampleName = Strings.Corrected,
                     StrAvgConc = Strings.NotAvailable,
                     VectorIsValid = false,
-                    PurityConfidenceLevel = deconvolutionData.PurityConfidenceLevel > 0 ? deconvolutionData.PurityConfidenceLevel.ToString("F1") : string.Empty,
+                    PurityConfidenceLevel = deconvolutionData?.PurityConfidenceLevel > 0 ? deconvolutionData.PurityConfidenceLevel.ToString("F1") : string.Empty,
                     DataVector = null
                 };
 
                 ChartViewModel.SpectralDataList.Add(viewObject);
             }
 
-            if (deconvolutionData.Impurities.Any())
+            if (deconvolutionData?.Impurities.Any() == true)
             {
                 foreach (var impurity in deconvolutionData.Impurities)
                 {
