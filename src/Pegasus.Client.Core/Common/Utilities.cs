@@ -89,11 +89,6 @@ namespace Pegasus.Common.Utilities
             return wavelength.IsIn(220, 350);
         }
 
-        public static bool IsValidNucleicAcidBaseline(this float wavelength)
-        {
-            return ((double)wavelength).IsIn(220, 350);
-        }
-
         public static bool IsValidProteinsAndLabelsAnalysisCorrection(this double wavelength)
         {
             return wavelength.IsIn(220, 850);

@@ -336,7 +336,7 @@ namespace Pegasus.Client.Modules.Protein
 
         public override void OnNavigatedTo(NavigationContext navigationContext)
         {
-            IsBaselineWavelengthValid = BaselineCorrectionWavelength.IsValidNucleicAcidBaseline();
+            IsBaselineWavelengthValid = IsBaselineValid(BaselineCorrectionWavelength);
             base.OnNavigatedTo(navigationContext);
         }
 
