@@ -313,14 +313,14 @@ namespace Pegasus.Client.Modules.Protein
 
         private bool ValidateDuplicateConcentration()
         {
-            var duplicate = _standardConcentrations.Where(x => !double.IsNaN(x.Concentration)).GroupBy(x => x.Concentration).Any(g => g.Count() > 1);
+            var duplicate = StandardConcentrations.Where(x => !double.IsNaN(x.Concentration)).GroupBy(x => x.Concentration).Any(g => g.Count() > 1);
 
             return !duplicate;
         }
 
         private bool ValidateNaNConcentration()
         {
-            var notValid = _standardConcentrations.Any(x => double.IsNaN(x.Concentration));
+            var notValid = StandardConcentrations.Any(x => double.IsNaN(x.Concentration));
 
             return !notValid;
         }
