@@ -18,7 +18,7 @@ namespace ProteinShell
 
         public IDialogResult Result { get; set; }
 
-        /// <summary>Only the dialog's own buttons close it: its callback needs the parameters that they return.</summary>
+        /// <summary>Only the dialog's own buttons close it, so its callback learns whether the user chose OK or Cancel.</summary>
         protected override void OnClosing(CancelEventArgs e)
         {
             e.Cancel = Result == null;

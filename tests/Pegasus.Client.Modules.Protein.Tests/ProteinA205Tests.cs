@@ -43,11 +43,16 @@ namespace Pegasus.Client.Modules.Protein.Tests
                 Assert.Equal("330", setup.BaselineCorrectionWavelength);
                 setup.SelectedProteinA205Type = ProteinA205Type.Other;
                 setup.ExtinctionCoefficient = 25;
+                setup.IsBaselineCorrectionChecked = true;
             });
             viewModel.HeaderViewModel.SetupCommand.Execute();
 
             Assert.Equal("ProteinA205MethodOther", viewModel.ApplicationType);
             Assert.Equal(25, viewModel.ExtinctionCoefficient);
+
+            _host.Dialogs.Answer<ProteinA205SetupViewModel>("ProteinA205SetupView", setup => setup.SelectedProteinA205Type = ProteinA205Type.Scopes, "false");
+            viewModel.HeaderViewModel.SetupCommand.Execute();
+            Assert.Equal(("ProteinA205MethodOther", true), (viewModel.ApplicationType, viewModel.IsBaselineCorrectionChecked));
         }
 
         [Fact]

@@ -59,9 +59,13 @@ namespace Pegasus.Client.Modules.Protein.Tests
             viewModel.HeaderViewModel.MeasureCommand.Execute();
             Assert.Equal(0.5 * 10 / 11.8, viewModel.SpectralDataList[1].AvgConc, 6);
 
-            _host.Dialogs.Answer<ProteinA280SetupViewModel>("ProteinA280SetupView", setup => { }, null);
+            _host.Dialogs.Answer<ProteinA280SetupViewModel>("ProteinA280SetupView", setup =>
+            {
+                setup.SelectedProteinType = setup.ProteinTypes.Single(t => t.Name == "BSA");
+                setup.IsBaselineCorrectionChecked = false;
+            }, "false");
             viewModel.HeaderViewModel.SetupCommand.Execute();
-            Assert.Equal("OtherProteinE1", viewModel.ApplicationType);
+            Assert.Equal(("OtherProteinE1", true), (viewModel.ApplicationType, viewModel.IsBaselineCorrectionChecked));
         }
 
         [Fact]

@@ -81,9 +81,13 @@ namespace Pegasus.Client.Modules.Protein.Tests
             viewModel.HeaderViewModel.SetupCommand.Execute();
             Assert.Equal(("LgG", false, false), (viewModel.ApplicationType, viewModel.IsAnalysisCorrectionChecked, viewModel.IsSlopingDyeCorrectionChecked));
 
-            _host.Dialogs.Answer<ProteinsAndLabelsSetupViewModel>("ProteinsAndLabelsSetupView", setup => { }, null);
+            _host.Dialogs.Answer<ProteinsAndLabelsSetupViewModel>("ProteinsAndLabelsSetupView", setup =>
+            {
+                setup.SelectedProteinType = setup.ProteinTypes.Single(p => p.Name == "BSA");
+                setup.IsSlopingDyeCorrectionChecked = true;
+            }, "false");
             viewModel.HeaderViewModel.SetupCommand.Execute();
-            Assert.Equal("LgG", viewModel.ApplicationType);
+            Assert.Equal(("LgG", false), (viewModel.ApplicationType, viewModel.IsSlopingDyeCorrectionChecked));
         }
 
         [Fact]

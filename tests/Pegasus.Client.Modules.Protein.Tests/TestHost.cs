@@ -142,10 +142,7 @@ namespace Pegasus.Client.Modules.Protein.Tests
         public List<(string Name, IDialogParameters Parameters, object ViewModel)> Opened { get; } =
             new List<(string Name, IDialogParameters Parameters, object ViewModel)>();
 
-        /// <summary>
-        /// How the user answers the next openings of a dialog: set properties, then OK ("true"), Cancel ("false"),
-        /// or null to close the window, which returns no parameters.
-        /// </summary>
+        /// <summary>How the user answers the next openings of a dialog: set properties, then OK ("true") or Cancel ("false").</summary>
         public void Answer<TViewModel>(string name, Action<TViewModel> answer, string button = "true")
         {
             _answers[name] = viewModel =>
@@ -168,12 +165,8 @@ namespace Pegasus.Client.Modules.Protein.Tests
             IDialogResult result = null;
             viewModel.RequestClose += r => result = r;
             var button = _answers.TryGetValue(name, out var answer) ? answer(viewModel) : "true";
-            if (button != null)
-            {
-                viewModel.CloseDialogCommand.Execute(button);
-            }
-
-            callback?.Invoke(result ?? new DialogResult());
+            viewModel.CloseDialogCommand.Execute(button);
+            callback?.Invoke(result);
         }
     }
 }

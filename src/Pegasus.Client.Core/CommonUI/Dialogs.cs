@@ -23,9 +23,10 @@ namespace Pegasus.Client.Core.CommonUI.Dialogs
             set => SetProperty(ref _title, value);
         }
 
-        /// <summary>Closes the dialog; the view passes "true" for OK and "false" for Cancel.</summary>
+        /// <summary>Closes the dialog; the view passes "true" for OK and "false" for Cancel, which returns no parameters.</summary>
         public DelegateCommand<string> CloseDialogCommand =>
-            _closeDialogCommand ?? (_closeDialogCommand = new DelegateCommand<string>(p => RequestClose?.Invoke(CreateResult(p))));
+            _closeDialogCommand ?? (_closeDialogCommand = new DelegateCommand<string>(p =>
+                RequestClose?.Invoke(p == "false" ? new DialogResult(ButtonResult.Cancel) : CreateResult(p))));
 
         protected IEventAggregator EventAggregator => ServiceLocator.Current.GetInstance<IEventAggregator>();
 

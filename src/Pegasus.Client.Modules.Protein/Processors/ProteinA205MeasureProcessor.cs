@@ -78,6 +78,11 @@ namespace Pegasus.Client.Modules.Protein
             {
                 Extensions.RunOnUI(() =>
                 {
+                    if (rel.Result != ButtonResult.OK)
+                    {
+                        return;
+                    }
+
                     if (rel.Parameters.TryGetValue<ProteinA205Type>("ProteinA205Type", out var type))
                     {
                         ConcreteViewModel.ProteinType = type;

@@ -74,6 +74,11 @@ namespace Pegasus.Client.Modules.Protein
 
             DialogService.ShowProteinA280SetupDialog(dialogParams, rel => Extensions.RunOnUI(() =>
             {
+                if (rel.Result != ButtonResult.OK)
+                {
+                    return;
+                }
+
                 if (rel.Parameters.TryGetValue<ProteinType>("ProteinType", out var protienType))
                 {
                     ConcreteViewModel.SelectedProteinType = protienType;
@@ -87,7 +92,7 @@ namespace Pegasus.Client.Modules.Protein
                     ConcreteViewModel.BaselineCorrectionWavelength = wavelength;
                 }
 
-                switch (protienType?.Type)
+                switch (protienType.Type)
                 {
                     case ProteinTypeEnum.ProteinA280:
                         ConcreteViewModel.ApplicationType = "Abs";

@@ -77,6 +77,11 @@ namespace Pegasus.Client.Modules.Protein
             {
                 Core.Infrastructure.Extensions.RunOnUI(() =>
                 {
+                    if (rel.Result != ButtonResult.OK)
+                    {
+                        return;
+                    }
+
                     if (rel.Parameters.TryGetValue("ProteinType", out ProteinType pro))
                     {
                         ConcreteViewModel.SelectedProteinType = pro;
@@ -114,7 +119,7 @@ namespace Pegasus.Client.Modules.Protein
                         ConcreteViewModel.DyeUnit2 = dyeUnit2;
                     }
 
-                    switch (pro?.Type)
+                    switch (pro.Type)
                     {
                         case ProteinTypeEnum.Abs:
                             ConcreteViewModel.ApplicationType = "Abs";

@@ -264,11 +264,6 @@ namespace Pegasus.Client.Modules.Protein
 
         protected override DialogResult CreateResult(string parameter)
         {
-            if (parameter == "false")
-            {
-                return new DialogResult(ButtonResult.Cancel);
-            }
-
             var dialogParameters = new DialogParameters();
             dialogParameters.Add("SelectedCurveType", SelectedCurveType);
             dialogParameters.Add("SelectedReplicates", SelectedReplicates);
