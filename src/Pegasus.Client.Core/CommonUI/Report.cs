@@ -42,7 +42,7 @@ namespace Pegasus.Client.Core.CommonUI.Report
             var text = new StringBuilder();
             text.AppendLine(string.Join("\t", new[] { "Sample", "Concentration" }.Concat(_wavelengths.Select(w => $"A{w}"))));
             var rows = measurementTos
-                .Select(m => m.MeasurementType == "Standard" ? m.ToColorimetricsSpetralData() : m.ToSpectralData()).ToList();
+                .Select(m => m.MeasurementType == "Standard" ? m.ToColorimetricsSpectralData() : m.ToSpectralData()).ToList();
             // The table shows every row in the unit of the experiment's settings, which the last measurement holds.
             var unit = DomainHelper.GetProteinUnitById(rows.Last().ConcUnit);
             foreach (var data in rows)

@@ -58,7 +58,7 @@ namespace Pegasus.Client.Core.Domain
             };
         }
 
-        public static IEnumerable<ProteinType> GetPrefinedProteinsLabelsTypes()
+        public static IEnumerable<ProteinType> GetPredefinedProteinsLabelsTypes()
         {
             return GetPredefinedProteinA280Types();
         }

@@ -46,7 +46,7 @@ namespace Pegasus.Client.Core.Domain.DataExtraction
             return data;
         }
 
-        public static ColorimetricsSpectralData ToColorimetricsSpetralData(this MeasurementTO measurementTo)
+        public static ColorimetricsSpectralData ToColorimetricsSpectralData(this MeasurementTO measurementTo)
         {
             var data = new ColorimetricsSpectralData { IsStandard = measurementTo.MeasurementType == "Standard" };
             var results = data.Fill(measurementTo, out var blob);

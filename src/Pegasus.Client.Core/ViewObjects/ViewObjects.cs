@@ -270,9 +270,9 @@ namespace Pegasus.Client.Core.ViewObjects
     {
         public string StrAvgConc { get; set; }
 
-        public string StrAgvA260280 { get; set; }
+        public string StrAvgA260280 { get; set; }
 
-        public string StrAgvA280 { get; set; }
+        public string StrAvgA280 { get; set; }
 
         public string ConcmM { get; set; }
 

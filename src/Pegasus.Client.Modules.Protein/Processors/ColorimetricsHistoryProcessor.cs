@@ -42,7 +42,7 @@ namespace Pegasus.Client.Modules.Protein
         protected override List<ColorimetricsSpectralData> GetSpectralDataList()
         {
             List<ColorimetricsSpectralData> tempSpectralDataList = new List<ColorimetricsSpectralData>();
-            tempSpectralDataList.AddRange(MeasurementTOs.Select(x => x.ToColorimetricsSpetralData()));
+            tempSpectralDataList.AddRange(MeasurementTOs.Select(x => x.ToColorimetricsSpectralData()));
 
             var standardSpectralData = tempSpectralDataList.Where(x => x.IsStandard).LastOrDefault();
             if (standardSpectralData == null)

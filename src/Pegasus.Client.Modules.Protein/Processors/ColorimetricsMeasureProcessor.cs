@@ -144,7 +144,7 @@ namespace Pegasus.Client.Modules.Protein
 
         protected override List<ColorimetricsSpectralData> GetSpectralDataList(MeasurementTO measurementTo)
         {
-            return new List<ColorimetricsSpectralData> { measurementTo.ToColorimetricsSpetralData() };
+            return new List<ColorimetricsSpectralData> { measurementTo.ToColorimetricsSpectralData() };
         }
 
         private ColorimetricsSettings CreateSettings()

@@ -24,7 +24,7 @@ namespace Pegasus.Client.Modules.Protein
         private bool _isValidStandard;
         private string _invalidStandardString;
         private bool _isNotLoadMoreStandard = true;
-        private int _beforelLoadMoreStandardAmount;
+        private int _beforeLoadMoreStandardAmount;
 
         public ObservableCollection<StandardDataInfo> StandardConcentrations
         {
@@ -63,7 +63,7 @@ namespace Pegasus.Client.Modules.Protein
             }
         }
 
-        public List<int> StantardAmount
+        public List<int> StandardAmount
         {
             get
             {
@@ -180,12 +180,12 @@ namespace Pegasus.Client.Modules.Protein
         {
             get
             {
-                return _beforelLoadMoreStandardAmount;
+                return _beforeLoadMoreStandardAmount;
             }
 
             set
             {
-                SetProperty(ref _beforelLoadMoreStandardAmount, value);
+                SetProperty(ref _beforeLoadMoreStandardAmount, value);
             }
         }
 
@@ -204,14 +204,14 @@ namespace Pegasus.Client.Modules.Protein
                 {
                     for (int i = 1; i < SelectedStandardAmount; i++)
                     {
-                        StantardAmount.Remove(i);
+                        StandardAmount.Remove(i);
                     }
 
                     BeforeLoadMoreStandardAmount = SelectedStandardAmount;
                 }
                 else
                 {
-                    StantardAmount = new List<int>() { 1, 2, 3, 4, 5, 6, 7 };
+                    StandardAmount = new List<int>() { 1, 2, 3, 4, 5, 6, 7 };
                 }
             }
         }

@@ -134,7 +134,7 @@ namespace Pegasus.Client.Modules.Protein
             {
                 SampleName = Strings.Original,
                 StrAvgConc = _proteinA280SpectralData.AvgConc.ToString("F1"),
-                StrAgvA260280 = _proteinA280SpectralData.AvgA260280.ToString("F2"),
+                StrAvgA260280 = _proteinA280SpectralData.AvgA260280.ToString("F2"),
                 DataVector = _proteinA280SpectralData.DataVector,
                 IconColor = new SolidColorBrush(_legendColors[_currentColorIndex++ % _legendColors.Count])
             };
@@ -188,7 +188,7 @@ namespace Pegasus.Client.Modules.Protein
                     }
                     else
                     {
-                        impurityObject.StrAgvA280 = impurity.ImpurityConcentration.ToString("F2");
+                        impurityObject.StrAvgA280 = impurity.ImpurityConcentration.ToString("F2");
                     }
 
                     ChartViewModel.SpectralDataList.Add(impurityObject);

@@ -46,7 +46,7 @@ namespace Pegasus.Client.Modules.Protein
         {
             _dataEngineClient = dataEngineClient;
             _dispatcherService = dispatcherService;
-            ProteinTypes = new ObservableCollection<ProteinType>(DomainHelper.GetPrefinedProteinsLabelsTypes());
+            ProteinTypes = new ObservableCollection<ProteinType>(DomainHelper.GetPredefinedProteinsLabelsTypes());
             SelectedProteinType = ProteinTypes.First();
             IsAnalysisCorrectionChecked = ConfigurationData.ProteinAnalysisCorrection;
             AnalysisCorrectionWavelength = ConfigurationData.ProteinAnalysisWavelength.ToString();
