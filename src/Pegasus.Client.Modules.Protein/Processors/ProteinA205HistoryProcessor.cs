@@ -36,7 +36,7 @@ namespace Pegasus.Client.Modules.Protein
         }
 
         /// <summary>
-        /// Used to extract the measurment data needed to visualize the sample
+        /// Used to extract the measurement data needed to visualize the sample
         /// </summary>
         protected override List<ProteinA205SpectralData> GetSpectralDataList()
         {

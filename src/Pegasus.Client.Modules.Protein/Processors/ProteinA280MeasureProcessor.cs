@@ -79,9 +79,9 @@ namespace Pegasus.Client.Modules.Protein
                     return;
                 }
 
-                if (rel.Parameters.TryGetValue<ProteinType>("ProteinType", out var protienType))
+                if (rel.Parameters.TryGetValue<ProteinType>("ProteinType", out var proteinType))
                 {
-                    ConcreteViewModel.SelectedProteinType = protienType;
+                    ConcreteViewModel.SelectedProteinType = proteinType;
                 }
 
                 ConcreteViewModel.IsBaselineCorrectionChecked =
@@ -92,7 +92,7 @@ namespace Pegasus.Client.Modules.Protein
                     ConcreteViewModel.BaselineCorrectionWavelength = wavelength;
                 }
 
-                switch (protienType.Type)
+                switch (proteinType.Type)
                 {
                     case ProteinTypeEnum.ProteinA280:
                         ConcreteViewModel.ApplicationType = "Abs";
@@ -113,7 +113,7 @@ namespace Pegasus.Client.Modules.Protein
                         ConcreteViewModel.ApplicationType = "OtherProteinEmw";
                         break;
                     case ProteinTypeEnum.OtherProtein:
-                        ConcreteViewModel.ApplicationType = protienType.IsMolar
+                        ConcreteViewModel.ApplicationType = proteinType.IsMolar
                             ? "OtherProteinEmw"
                             : "OtherProteinE1";
                        break;

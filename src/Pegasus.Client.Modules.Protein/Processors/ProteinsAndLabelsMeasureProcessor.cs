@@ -185,7 +185,7 @@ namespace Pegasus.Client.Modules.Protein
         {
             if (ConcreteViewModel.IsAnalysisCorrectionChecked && !ConcreteViewModel.IsAnalysisWavelengthValid)
             {
-                // invalid analysis wavelngth
+                // invalid analysis wavelength
                 return false;
             }
 

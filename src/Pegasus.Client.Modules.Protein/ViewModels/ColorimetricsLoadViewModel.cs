@@ -203,11 +203,11 @@ namespace Pegasus.Client.Modules.Protein
                 return;
             }
 
-            if (parameters.TryGetValue("SelectedStandards", out ColorimetricsStandardData sandardData))
+            if (parameters.TryGetValue("SelectedStandards", out ColorimetricsStandardData standardData))
             {
-                if (sandardData != null)
+                if (standardData != null)
                 {
-                    _selectedStandardData = sandardData;
+                    _selectedStandardData = standardData;
                 }
             }
             

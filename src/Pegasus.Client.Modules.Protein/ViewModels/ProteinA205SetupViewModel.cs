@@ -92,15 +92,15 @@ namespace Pegasus.Client.Modules.Protein
                 SelectedProteinA205Type = type;
                 if (SelectedProteinA205Type == ProteinA205Type.Other)
                 {
-                    parameters.TryGetValue<double>("ExtinctionCoefficient", out var bExtinctionCoefficient);
-                    ExtinctionCoefficient = bExtinctionCoefficient;
+                    parameters.TryGetValue<double>("ExtinctionCoefficient", out var extinctionCoefficient);
+                    ExtinctionCoefficient = extinctionCoefficient;
                 }
             }
 
             IsBaselineCorrectionChecked = parameters.TryGetValue("BaselineCorrection", out bool value) && value;
-            if (IsBaselineCorrectionChecked && parameters.TryGetValue<float>("BaselineCorrectionWavelength", out var bBaselineCorectionWavelength))
+            if (IsBaselineCorrectionChecked && parameters.TryGetValue<float>("BaselineCorrectionWavelength", out var baselineCorrectionWavelength))
             {
-                BaselineCorrectionWavelength = bBaselineCorectionWavelength.ToString(CultureInfo.InvariantCulture);
+                BaselineCorrectionWavelength = baselineCorrectionWavelength.ToString(CultureInfo.InvariantCulture);
             }
         }
 

@@ -214,7 +214,7 @@ namespace Pegasus.Client.Modules.Protein
             return true;
         }
 
-        public void OnNavigatedFrom(NavigationContext navigationCont)
+        public void OnNavigatedFrom(NavigationContext navigationContext)
         {
            
         }

@@ -440,15 +440,15 @@ namespace Pegasus.Client.Modules.Protein
             {
                 if (!item.IsSample) continue;
                 item.Absorbances.Clear();
-                foreach (var wavlength in Wavelengths)
+                foreach (var wavelength in Wavelengths)
                 {
-                    if (!wavlength.Hz.HasValue || !wavlength.TbValue.HasValue || !IsValidWaveLength(wavlength.TbValue.Value))
+                    if (!wavelength.Hz.HasValue || !wavelength.TbValue.HasValue || !IsValidWaveLength(wavelength.TbValue.Value))
                     {
                         item.Absorbances.Add(null);
                     }
                     else
                     {
-                        VectorTools.ExtractElement(item.DataVector, wavlength.Hz.Value, out sample);
+                        VectorTools.ExtractElement(item.DataVector, wavelength.Hz.Value, out sample);
                         item.Absorbances.Add(Math.Round(sample, 3));
                     }
                 }
