@@ -52,7 +52,7 @@ namespace Pegasus.Client.Modules.Protein
 
             List<double> concentrations = new List<double>();
             List<double> absorbances = new List<double>();
-            int sampleindex = 0;
+            int standardIndex = 0;
 
             standardSpectralData.QuantResultList.GetColorimetricsAnalysisResult(1, concentrations, absorbances);
 
@@ -63,7 +63,7 @@ namespace Pegasus.Client.Modules.Protein
                 {
                     try
                     {
-                        sampleindex = group.Key;
+                        standardIndex = group.Key;
 
                         var standardData = group.ToList();
 
@@ -71,7 +71,7 @@ namespace Pegasus.Client.Modules.Protein
                         {
                             if (standard.ReplicateIndex >= standard.StandardDataInfo.ReplicateNumber)
                             {
-                                var replicateAbsorbance = absorbances.GetRange(sampleindex * 1, 1);
+                                var replicateAbsorbance = absorbances.GetRange(standardIndex * 1, 1);
                                 for (var i = 0; i < standard.StandardDataInfo.ReplicateNumber; i++)
                                 {
                                     standard.StandardDataInfo.ReplicateAbsorbances.Add(replicateAbsorbance[0]);
@@ -97,7 +97,7 @@ namespace Pegasus.Client.Modules.Protein
                 {
                     try
                     {
-                        sampleindex = group.Key;
+                        standardIndex = group.Key;
 
                         var standardData = group.ToList();
 
@@ -105,7 +105,7 @@ namespace Pegasus.Client.Modules.Protein
                         {
                             if (standard.ReplicateIndex >= standard.StandardDataInfo.ReplicateNumber)
                             {
-                                var replicateAbsorbance = absorbances.GetRange(sampleindex * standard.StandardDataInfo.ReplicateNumber, standard.StandardDataInfo.ReplicateNumber);
+                                var replicateAbsorbance = absorbances.GetRange(standardIndex * standard.StandardDataInfo.ReplicateNumber, standard.StandardDataInfo.ReplicateNumber);
                                 standard.StandardDataInfo.ReplicateAbsorbances.Clear();
                                 standard.StandardDataInfo.ReplicateAbsorbances.AddRange(replicateAbsorbance);
                                 standard.StandardDataInfo.CalculateAverageAbsorbance();
@@ -162,13 +162,13 @@ namespace Pegasus.Client.Modules.Protein
                 }
             }
 
-            var spectraldatum = spectraldata.Where(x => x.IsSample).ToList();
-            spectraldatum.ForEach(Sampledatum =>
+            var samples = spectraldata.Where(x => x.IsSample).ToList();
+            samples.ForEach(sample =>
              {
-                 if (!double.IsNaN(Sampledatum.AvgConc))
+                 if (!double.IsNaN(sample.AvgConc))
                  {
-                     var x = Sampledatum.AvgConc;
-                     var y = Sampledatum.ProteinWavelengthAbsorbance;
+                     var x = sample.AvgConc;
+                     var y = sample.ProteinWavelengthAbsorbance;
 
                      PlotHelper.EquationHelper.AddSampleScatterPoints(ConcreteViewModel.CurveModel, x, y);
                  }

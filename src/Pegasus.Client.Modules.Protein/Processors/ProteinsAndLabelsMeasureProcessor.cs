@@ -82,13 +82,13 @@ namespace Pegasus.Client.Modules.Protein
                         return;
                     }
 
-                    if (rel.Parameters.TryGetValue("ProteinType", out ProteinType pro))
+                    if (rel.Parameters.TryGetValue("ProteinType", out ProteinType proteinType))
                     {
-                        ConcreteViewModel.SelectedProteinType = pro;
+                        ConcreteViewModel.SelectedProteinType = proteinType;
                     }
 
                     ConcreteViewModel.IsAnalysisCorrectionChecked =
-                        rel.Parameters.TryGetValue("AnalysisCorrection", out bool isAc) && isAc;
+                        rel.Parameters.TryGetValue("AnalysisCorrection", out bool isAnalysisCorrection) && isAnalysisCorrection;
 
                     if (rel.Parameters.TryGetValue("AnalysisCorrectionWavelength", out float analysisCorrectionWavelength))
                     {
@@ -119,7 +119,7 @@ namespace Pegasus.Client.Modules.Protein
                         ConcreteViewModel.DyeUnit2 = dyeUnit2;
                     }
 
-                    switch (pro.Type)
+                    switch (proteinType.Type)
                     {
                         case ProteinTypeEnum.Abs:
                             ConcreteViewModel.ApplicationType = "Abs";
@@ -141,7 +141,7 @@ namespace Pegasus.Client.Modules.Protein
                             break;
                         case ProteinTypeEnum.UserDefined:
                             ConcreteViewModel.ApplicationType =
-                                pro.IsMolar ? "OtherProteinEmw" : "OtherProteinE1";
+                                proteinType.IsMolar ? "OtherProteinEmw" : "OtherProteinE1";
                             break;
                         default:
                             break;
@@ -162,14 +162,14 @@ namespace Pegasus.Client.Modules.Protein
             }
 
             base.Logger.LogDebug(ViewModel.ApplicationType + " blank command was sent");
-            var queryTO = new ProteinsAndLabelsSettings
+            var settings = new ProteinsAndLabelsSettings
             {
                 CuvettePathLength = (int)ConfigurationData.PathlengthChoice,
                 BeamPath = HeaderViewModel.Location,
                 SearchableAppName = ConcreteViewModel.ApplicationType,
                 SampleType = ConcreteViewModel.ApplicationType
             };
-            MeasureEngineClient.StartProteinsAndLabelsBlankMeasurement(queryTO);
+            MeasureEngineClient.StartProteinsAndLabelsBlankMeasurement(settings);
 
             return true;
         }
@@ -196,7 +196,7 @@ namespace Pegasus.Client.Modules.Protein
         public override bool SendSampleMeasureCommand()
         {
             var selectedProtein = ConcreteViewModel.SelectedProteinType;
-            var queryTo = new ProteinsAndLabelsSettings
+            var settings = new ProteinsAndLabelsSettings
             {
                 IsAnalysisCorrectionChecked = ConcreteViewModel.IsAnalysisCorrectionChecked,
                 AnalysisCorrectionWavelength = ConcreteViewModel.AnalysisCorrectionWavelength,
@@ -235,7 +235,7 @@ namespace Pegasus.Client.Modules.Protein
                 }
             };
 
-            MeasureEngineClient.StartProteinsAndLabelsSampleMeasurement(HeaderViewModel.NextSampleName, queryTo);
+            MeasureEngineClient.StartProteinsAndLabelsSampleMeasurement(HeaderViewModel.NextSampleName, settings);
 
             return true;
         }

@@ -118,11 +118,11 @@ namespace Pegasus.Client.Modules.Protein
 
         private void HandleColorimetricsStandardDatasQueryEvent(IColorimetricsStandardDataQueryEvent standardDataQueryEvent)
         {
-            string _experimentName = string.Empty;
-            string _curveType = string.Empty;
-            int _replicates = 1;
-            var _experimentId = Guid.Empty;
-            int _standardCount = 0;
+            string experimentName = string.Empty;
+            string curveType = string.Empty;
+            int replicates = 1;
+            var experimentId = Guid.Empty;
+            int standardCount = 0;
 
             if (standardDataQueryEvent.IsSucceeded)
             {
@@ -137,25 +137,25 @@ namespace Pegasus.Client.Modules.Protein
                 {
                     foreach (var item in _colorimetricsStandardDatas)
                     {
-                        _experimentName = item.StandardDataName;
-                        _experimentId = item.ExperimentId;
+                        experimentName = item.StandardDataName;
+                        experimentId = item.ExperimentId;
 
                         if (item.StandardDataInfos?.Count > 0)
                         {
                             var info = item.StandardDataInfos[0];
-                            _replicates = info.ReplicateNumber;
-                            _standardCount = item.StandardDataInfos.Count;
-                            _curveType = info.CurveType;
+                            replicates = info.ReplicateNumber;
+                            standardCount = item.StandardDataInfos.Count;
+                            curveType = info.CurveType;
 
                             Extensions.RunOnUI(() =>
                             {
                                 StandardExperiments.Add(new ColorimetricsStandard
                                 {
-                                    ExperimentName = _experimentName,
-                                    ExperimentId = _experimentId,
-                                    ReplicateNum = _replicates,
-                                    CurveType = _curveType,
-                                    StandardNum = _standardCount
+                                    ExperimentName = experimentName,
+                                    ExperimentId = experimentId,
+                                    ReplicateNum = replicates,
+                                    CurveType = curveType,
+                                    StandardNum = standardCount
                                 });
                             });
                         }

@@ -316,32 +316,32 @@ namespace Pegasus.Client.Modules.Protein
 
             if (measurementTos == null || measurementTos.All(i => i.MeasurementType != "Sample"))
                 return;
-            var result = measurementTos
+            var blob = measurementTos
                 .Last(i => i.MeasurementType == "Sample").Blob
                 .DeserializeDictionaryFromBytes();
-            if (!result.ContainsKey("WorkflowArgs"))
+            if (!blob.ContainsKey("WorkflowArgs"))
                 return;
 
-            var workflowargkeyvalue =
+            var workflowArgs =
                 TypeSerializer.DeserializeFromString<Dictionary<string, string>>(
-                    (string) result["WorkflowArgs"]);
-            if (workflowargkeyvalue != null && workflowargkeyvalue.ContainsKey("colorimetricslist"))
+                    (string) blob["WorkflowArgs"]);
+            if (workflowArgs != null && workflowArgs.ContainsKey("colorimetricslist"))
             {
-                var cl = TypeSerializer.DeserializeFromString<List<int>>(workflowargkeyvalue["colorimetricslist"]);
-                if (cl != null && cl.Count > 0)
+                var wavelengthList = TypeSerializer.DeserializeFromString<List<int>>(workflowArgs["colorimetricslist"]);
+                if (wavelengthList != null && wavelengthList.Count > 0)
                 {
                     Pegasus.Client.Core.Infrastructure.Extensions.RunOnUI(() =>
                     {
                         Wavelengths.Clear();
 
-                        Wavelengths.AddRange(cl.Select(i => new WavelengthContainer {Hz = i}));
+                        Wavelengths.AddRange(wavelengthList.Select(i => new WavelengthContainer {Hz = i}));
                         UpdateAbsorbanceByWavelength();
                     });
                 }
             }
 
-            if (workflowargkeyvalue != null && workflowargkeyvalue.ContainsKey("ProteinUnit"))
-                if (Enum.TryParse(workflowargkeyvalue["ProteinUnit"],
+            if (workflowArgs != null && workflowArgs.ContainsKey("ProteinUnit"))
+                if (Enum.TryParse(workflowArgs["ProteinUnit"],
                     out ProteinUnitsEnum unitEnum))
                     SelectedUnit = DomainHelper.GetProteinUnitById(unitEnum);
 
@@ -400,77 +400,77 @@ namespace Pegasus.Client.Modules.Protein
                 return;
 
             var sampleMeasurementTO = measurementTos.Last(m => m.MeasurementType == "Sample");
-            var result = sampleMeasurementTO.Blob.DeserializeDictionaryFromBytes();
+            var blob = sampleMeasurementTO.Blob.DeserializeDictionaryFromBytes();
 
-            if (!result.ContainsKey("WorkflowArgs"))
+            if (!blob.ContainsKey("WorkflowArgs"))
                 return;
 
-            var workflowString = (string) result["WorkflowArgs"];
-            var dic = TypeSerializer.DeserializeFromString<Dictionary<string, string>>(workflowString);
+            var workflowString = (string) blob["WorkflowArgs"];
+            var workflowArgs = TypeSerializer.DeserializeFromString<Dictionary<string, string>>(workflowString);
 
-            if (dic == null) return;
+            if (workflowArgs == null) return;
 
             var shouldUpdate = false;
 
-            if (dic.ContainsKey("DynamicColumns"))
+            if (workflowArgs.ContainsKey("DynamicColumns"))
             {
                 var oldSelectedDynamicColumns =
-                    TypeSerializer.DeserializeFromString<string[]>(dic["DynamicColumns"]);
+                    TypeSerializer.DeserializeFromString<string[]>(workflowArgs["DynamicColumns"]);
                 if (!oldSelectedDynamicColumns.SequenceEqual(checkedDynamicColumns))
                 {
-                    dic["DynamicColumns"] =
+                    workflowArgs["DynamicColumns"] =
                         TypeSerializer.SerializeToString(checkedDynamicColumns);
                     shouldUpdate = true;
                 }
             }
             else
             {
-                dic.Add("DynamicColumns",
+                workflowArgs.Add("DynamicColumns",
                     TypeSerializer.SerializeToString(checkedDynamicColumns));
                 shouldUpdate = true;
             }
 
 
             var selectedWavelengths = WavelengthValues.Select(i => (int) i).ToList();
-            if (dic.ContainsKey("colorimetricslist"))
+            if (workflowArgs.ContainsKey("colorimetricslist"))
             {
                 var oldSelectedWavelengths =
-                    TypeSerializer.DeserializeFromString<int[]>(dic["colorimetricslist"]);
+                    TypeSerializer.DeserializeFromString<int[]>(workflowArgs["colorimetricslist"]);
                 if (!oldSelectedWavelengths.SequenceEqual(selectedWavelengths))
                 {
-                    dic["colorimetricslist"] =
+                    workflowArgs["colorimetricslist"] =
                         TypeSerializer.SerializeToString(selectedWavelengths);
                     shouldUpdate = true;
                 }
             }
             else
             {
-                dic.Add("colorimetricslist", TypeSerializer.SerializeToString((selectedWavelengths)));
+                workflowArgs.Add("colorimetricslist", TypeSerializer.SerializeToString((selectedWavelengths)));
                 shouldUpdate = true;
             }
 
-            if (dic.ContainsKey("ProteinUnit"))
+            if (workflowArgs.ContainsKey("ProteinUnit"))
             {
-                if (Enum.TryParse(dic["ProteinUnit"], out ProteinUnitsEnum unitEnum))
+                if (Enum.TryParse(workflowArgs["ProteinUnit"], out ProteinUnitsEnum unitEnum))
                     if (unitEnum != SelectedUnit.UnitId)
                     {
-                        dic["ProteinUnit"] = SelectedUnit.UnitId.ToString();
+                        workflowArgs["ProteinUnit"] = SelectedUnit.UnitId.ToString();
                         shouldUpdate = true;
                     }
             }
             else
             {
-                dic["ProteinUnit"] = SelectedUnit.UnitId.ToString();
+                workflowArgs["ProteinUnit"] = SelectedUnit.UnitId.ToString();
                 shouldUpdate = true;
             }
 
             if (!shouldUpdate)
                 return;
 
-            workflowString = TypeSerializer.SerializeToString(dic);
-            result["WorkflowArgs"] = workflowString;
-            sampleMeasurementTO.Blob = result.SerializeToBytes();
-            DataEngineClient.UpdateMeasurementBlobData(sampleMeasurementTO.Id, result);
+            workflowString = TypeSerializer.SerializeToString(workflowArgs);
+            blob["WorkflowArgs"] = workflowString;
+            sampleMeasurementTO.Blob = blob.SerializeToBytes();
+            DataEngineClient.UpdateMeasurementBlobData(sampleMeasurementTO.Id, blob);
         }
 
         private void SetToolTips(bool value)

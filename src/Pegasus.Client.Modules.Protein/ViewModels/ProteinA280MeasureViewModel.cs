@@ -82,9 +82,9 @@ namespace Pegasus.Client.Modules.Protein
 
             if (measurementTos == null || measurementTos.All(i => i.MeasurementType != "Sample"))
                 return;
-            var backgroundData = measurementTos.Last(i => i.MeasurementType == "Sample")?.Blob;
+            var blob = measurementTos.Last(i => i.MeasurementType == "Sample")?.Blob;
 
-            var data = backgroundData.DeserializeDictionaryFromBytes();
+            var data = blob.DeserializeDictionaryFromBytes();
 
             if (!data.ContainsKey("WorkflowArgs")) return;
             var workFlowArgs = TypeSerializer.DeserializeFromString<System.Collections.Generic.Dictionary<string, string>>((string)data["WorkflowArgs"]);

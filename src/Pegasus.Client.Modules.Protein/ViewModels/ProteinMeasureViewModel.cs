@@ -172,13 +172,13 @@ namespace Pegasus.Client.Modules.Protein
 
         private void ShowHelpDialog()
         {
-            var dpHelpLevelList = SelectedSpectralData.AlertMetaDataList.ToWibAnalysisResults(ApplicationMajorType)
+            var helpLevels = SelectedSpectralData.AlertMetaDataList.ToWibAnalysisResults(ApplicationMajorType)
                 .Where(i => i.HelpLevels != null && i.HelpLevels.Count > 0).Select(i => i.HelpLevels.First()).Distinct().ToList();
-            if (dpHelpLevelList.Count == 1)
+            if (helpLevels.Count == 1)
             {
                 try
                 {
-                    var filePath = dpHelpLevelList.First().Help;
+                    var filePath = helpLevels.First().Help;
                     var helpUrl = ("file://127.0.0.1/" + filePath.Substring(0, 1) + "$" + filePath.Substring(2)).Replace("\\","/");
 
                     DialogService.ShowWibHelpWebDialog(new DialogParameters
@@ -198,7 +198,7 @@ namespace Pegasus.Client.Modules.Protein
             {
                 DialogService.ShowWibHelpSelectionDialog(new DialogParameters
                 {
-                    {"WibHelpLevels",dpHelpLevelList}
+                    {"WibHelpLevels",helpLevels}
                 });
             }
         }
@@ -239,53 +239,53 @@ namespace Pegasus.Client.Modules.Protein
 
         public void UpdateBlobData()
         {
-            var dynamicColumnSource = DynamicColumnSource?.Where(i => i.IsChecked).Select(i => i.ColumnName).ToList();
+            var checkedColumns = DynamicColumnSource?.Where(i => i.IsChecked).Select(i => i.ColumnName).ToList();
 
             var measurementTos = AppProcessor.MeasurementTOs;
             if (measurementTos == null || measurementTos.All(m => m.MeasurementType != "Sample")) return;
 
             var measurementTo = measurementTos.Last(m => m.MeasurementType == "Sample");
-            var rtDic = measurementTo.Blob.DeserializeDictionaryFromBytes();
-            if (!rtDic.ContainsKey("WorkflowArgs")) return;
+            var blob = measurementTo.Blob.DeserializeDictionaryFromBytes();
+            if (!blob.ContainsKey("WorkflowArgs")) return;
 
-            var workflowArgument = (string)rtDic["WorkflowArgs"];
+            var workflowArgument = (string)blob["WorkflowArgs"];
 
             var contentDictionary = NServiceKit.Text.TypeSerializer.DeserializeFromString<Dictionary<string, string>>(workflowArgument);
             if (contentDictionary == null) return;
 
-            var needRepickup = false;
+            var isBlobUpdateRequired = false;
             if (contentDictionary.ContainsKey("DynamicColumns"))
             {
                 var columnNameArray = NServiceKit.Text.TypeSerializer.DeserializeFromString<string[]>(
                     contentDictionary["DynamicColumns"]);
 
-                if (!columnNameArray.SequenceEqual(dynamicColumnSource))
+                if (!columnNameArray.SequenceEqual(checkedColumns))
                 {
-                    contentDictionary["DynamicColumns"] = NServiceKit.Text.TypeSerializer.SerializeToString(dynamicColumnSource);
-                    needRepickup = true;
+                    contentDictionary["DynamicColumns"] = NServiceKit.Text.TypeSerializer.SerializeToString(checkedColumns);
+                    isBlobUpdateRequired = true;
                 }
             }
             else
             {
-                contentDictionary.Add("DynamicColumns", NServiceKit.Text.TypeSerializer.SerializeToString(dynamicColumnSource));
-                needRepickup = true;
+                contentDictionary.Add("DynamicColumns", NServiceKit.Text.TypeSerializer.SerializeToString(checkedColumns));
+                isBlobUpdateRequired = true;
             }
 
-            var ls = WavelengthValues.Select(i => (int)i).ToList();
+            var wavelengthList = WavelengthValues.Select(i => (int)i).ToList();
             if (contentDictionary.ContainsKey("proteinlist"))
             {
-                var lsx = NServiceKit.Text.TypeSerializer.DeserializeFromString<int[]>(contentDictionary["proteinlist"]);
-                if (!lsx.SequenceEqual(ls))
+                var storedWavelengths = NServiceKit.Text.TypeSerializer.DeserializeFromString<int[]>(contentDictionary["proteinlist"]);
+                if (!storedWavelengths.SequenceEqual(wavelengthList))
                 {
 
-                    contentDictionary["proteinlist"] = NServiceKit.Text.TypeSerializer.SerializeToString(ls);
-                    needRepickup = true;
+                    contentDictionary["proteinlist"] = NServiceKit.Text.TypeSerializer.SerializeToString(wavelengthList);
+                    isBlobUpdateRequired = true;
                 }
             }
             else
             {
-                contentDictionary.Add("proteinlist", NServiceKit.Text.TypeSerializer.SerializeToString(ls));
-                needRepickup = true;
+                contentDictionary.Add("proteinlist", NServiceKit.Text.TypeSerializer.SerializeToString(wavelengthList));
+                isBlobUpdateRequired = true;
             }
 
             if (contentDictionary.ContainsKey("ProteinUnit"))
@@ -296,23 +296,23 @@ namespace Pegasus.Client.Modules.Protein
                     if (proteinUnitEnum != SelectedUnit.UnitId)
                     {
                         contentDictionary["ProteinUnit"] = SelectedUnit.UnitId.ToString();
-                        needRepickup = true;
+                        isBlobUpdateRequired = true;
                     }
                 }
             }
             else
             {
                 contentDictionary["ProteinUnit"] = SelectedUnit.UnitId.ToString();
-                needRepickup = true;
+                isBlobUpdateRequired = true;
             }
 
-            if (!needRepickup) return;
+            if (!isBlobUpdateRequired) return;
 
             workflowArgument = NServiceKit.Text.TypeSerializer.SerializeToString(contentDictionary);
-            rtDic["WorkflowArgs"] = workflowArgument;
-            measurementTo.Blob = rtDic.SerializeToBytes();
+            blob["WorkflowArgs"] = workflowArgument;
+            measurementTo.Blob = blob.SerializeToBytes();
 
-            DataEngineClient.UpdateMeasurementBlobData(measurementTo.Id, rtDic);
+            DataEngineClient.UpdateMeasurementBlobData(measurementTo.Id, blob);
         }
 
         private void SetToolTips(bool value)
@@ -435,7 +435,7 @@ namespace Pegasus.Client.Modules.Protein
         {
             IsWavelengthValid = Wavelengths.IsValidWavelengths(ApplicationMajorType);
             WavelengthValues = Wavelengths.ToValueList(ApplicationMajorType);
-            double sample = 0;
+            double absorbance = 0;
             foreach (var item in SpectralDataList)
             {
                 if (!item.IsSample) continue;
@@ -448,8 +448,8 @@ namespace Pegasus.Client.Modules.Protein
                     }
                     else
                     {
-                        VectorTools.ExtractElement(item.DataVector, wavelength.Hz.Value, out sample);
-                        item.Absorbances.Add(Math.Round(sample, 3));
+                        VectorTools.ExtractElement(item.DataVector, wavelength.Hz.Value, out absorbance);
+                        item.Absorbances.Add(Math.Round(absorbance, 3));
                     }
                 }
             }

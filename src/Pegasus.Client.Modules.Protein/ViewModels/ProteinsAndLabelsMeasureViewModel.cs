@@ -270,8 +270,8 @@ namespace Pegasus.Client.Modules.Protein
             var isChanged = false;
             if (workflowArgs.ContainsKey("DynamicColumns"))
             {
-                var newList = TypeSerializer.DeserializeFromString<string[]>(workflowArgs["DynamicColumns"]);
-                if (!newList.SequenceEqual(checkedColumns))
+                var storedColumns = TypeSerializer.DeserializeFromString<string[]>(workflowArgs["DynamicColumns"]);
+                if (!storedColumns.SequenceEqual(checkedColumns))
                 {
                     workflowArgs["DynamicColumns"] = TypeSerializer.SerializeToString(checkedColumns);
                     isChanged = true;
@@ -283,19 +283,19 @@ namespace Pegasus.Client.Modules.Protein
                 isChanged = true;
             }
 
-            var proteinTypeList = WavelengthValues.Select(i => (int)i).ToList();
+            var wavelengthList = WavelengthValues.Select(i => (int)i).ToList();
             if (workflowArgs.ContainsKey("proteinlist"))
             {
-                var newList = TypeSerializer.DeserializeFromString<int[]>(workflowArgs["proteinlist"]);
-                if (!newList.SequenceEqual(proteinTypeList))
+                var storedWavelengths = TypeSerializer.DeserializeFromString<int[]>(workflowArgs["proteinlist"]);
+                if (!storedWavelengths.SequenceEqual(wavelengthList))
                 {
-                    workflowArgs["proteinlist"] = TypeSerializer.SerializeToString(proteinTypeList);
+                    workflowArgs["proteinlist"] = TypeSerializer.SerializeToString(wavelengthList);
                     isChanged = true;
                 }
             }
             else
             {
-                workflowArgs.Add("proteinlist", TypeSerializer.SerializeToString(proteinTypeList));
+                workflowArgs.Add("proteinlist", TypeSerializer.SerializeToString(wavelengthList));
                 isChanged = true;
             }
 

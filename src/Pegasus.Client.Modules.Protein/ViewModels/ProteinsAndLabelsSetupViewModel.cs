@@ -37,7 +37,7 @@ namespace Pegasus.Client.Modules.Protein
         private Dye _selectedDye1;
         private Dye _selectedDye2;
 
-        private IDispatcherService _dispatcherService { get; }
+        private readonly IDispatcherService _dispatcherService;
         
         #endregion
 
@@ -288,10 +288,9 @@ namespace Pegasus.Client.Modules.Protein
         private void ShowDyes(IDyeQueryResponseEvent response)
         {
             Dyes.Clear();
-            var tmpCash = response.Dyes.Where(x => x.IsDefault).ToList().OrderBy(x => x.Sequence).ToList();
-            var tmpCash2 = response.Dyes.Where(x => !x.IsDefault).ToList();
-            tmpCash.AddRange(tmpCash2);
-            Dyes.AddRange(tmpCash.Select(dyeData => new Dye
+            var orderedDyes = response.Dyes.Where(x => x.IsDefault).OrderBy(x => x.Sequence).ToList();
+            orderedDyes.AddRange(response.Dyes.Where(x => !x.IsDefault));
+            Dyes.AddRange(orderedDyes.Select(dyeData => new Dye
             {
                 Id = dyeData.Id,
                 Name = dyeData.Name,

@@ -103,24 +103,24 @@ namespace Pegasus.Client.Modules.Protein
 
         private void RightClick_OnHandler(object sender, MouseButtonEventArgs e)
         {
-            var sd = sender as DataGridRow;
-            if (sd == null)
+            var row = sender as DataGridRow;
+            if (row == null)
             {
                 return;
             }
 
-            var bd = sd.ContextMenu;
-            if (bd == null)
+            var contextMenu = row.ContextMenu;
+            if (contextMenu == null)
             {
                 return;
             }
 
-            if (bd.Visibility != Visibility.Visible)
+            if (contextMenu.Visibility != Visibility.Visible)
             {
                 return;
             }
 
-            foreach (var item in bd.Items)
+            foreach (var item in contextMenu.Items)
             {
                 ((DelegateCommand)((MenuItem)item).Command)?.RaiseCanExecuteChanged();
             }

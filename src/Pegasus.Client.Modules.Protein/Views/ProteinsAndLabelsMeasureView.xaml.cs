@@ -96,12 +96,12 @@ namespace Pegasus.Client.Modules.Protein
             var be = txtBox.GetBindingExpression(TextBox.TextProperty);
 
             // Retrieve wavelengthcontainer tbvalue
-            int tbvValue;
-            int.TryParse(txtBox.Text, out tbvValue);
+            int textBoxValue;
+            int.TryParse(txtBox.Text, out textBoxValue);
 
-            if (tbvValue != 0)
+            if (textBoxValue != 0)
             {
-                ((WavelengthContainer)be.ResolvedSource).TbValue = tbvValue;
+                ((WavelengthContainer)be.ResolvedSource).TbValue = textBoxValue;
             }
             else
             {
@@ -123,9 +123,9 @@ namespace Pegasus.Client.Modules.Protein
 
             foreach (var item in contextMenu.Items)
             {
-                var itemValue = (DelegateCommand)((MenuItem)item).Command;
+                var command = (DelegateCommand)((MenuItem)item).Command;
 
-                itemValue?.RaiseCanExecuteChanged();
+                command?.RaiseCanExecuteChanged();
             }
         }
     }
