@@ -71,7 +71,7 @@ namespace Pegasus.Client.Modules.Protein
                         {
                             if (standard.ReplicateIndex >= standard.StandardDataInfo.ReplicateNumber)
                             {
-                                var replicateAbsorbance = absorbances.GetRange(standardIndex * 1, 1);
+                                var replicateAbsorbance = absorbances.GetRange(standardIndex, 1);
                                 for (var i = 0; i < standard.StandardDataInfo.ReplicateNumber; i++)
                                 {
                                     standard.StandardDataInfo.ReplicateAbsorbances.Add(replicateAbsorbance[0]);
@@ -81,7 +81,6 @@ namespace Pegasus.Client.Modules.Protein
                             else
                             {
                                 tempSpectralDataList.Remove(standard);
-                                continue;
                             }
                         }
                     }
@@ -113,7 +112,6 @@ namespace Pegasus.Client.Modules.Protein
                             else
                             {
                                 tempSpectralDataList.Remove(standard);
-                                continue;
                             }
                         }
                     }
@@ -142,7 +140,6 @@ namespace Pegasus.Client.Modules.Protein
         {
             base.UpdatePlotViewsOnDataLoaded();
             var spectraldata = ConcreteViewModel.SpectralDataList;
-            var standarditems = spectraldata.Where(x => x.IsStandard).OrderBy(x => x.StandardIndex).ToList();
 
             if (spectraldata.Any(x => x.IsSample))
             {

@@ -8,7 +8,6 @@ using DataStorage.Schema;
 using Microsoft.Extensions.Logging;
 using Pegasus.Client.Core;
 using Pegasus.Client.Core.CommonUI.Dialogs;
-using Pegasus.Client.Core.CommonUI.PlotView;
 using Pegasus.Client.Core.CommonUI.Report;
 using Pegasus.Client.Core.Domain;
 using Pegasus.Client.Core.Domain.DataExtraction;
@@ -155,9 +154,9 @@ namespace Pegasus.Client.Modules.Protein
         /// </summary>
         public override bool SendBlankMeasureCommand()
         {
-            if (!((SpectralView)ViewModel.ChartViewModel).IsOverlayMode)
+            if (!ViewModel.ChartViewModel.IsOverlayMode)
             {
-                ((SpectralView)ViewModel.ChartViewModel).SelectedSpectralRowIds.Clear();
+                ViewModel.ChartViewModel.SelectedSpectralRowIds.Clear();
                 ViewModel.ChartViewModel.PopulateSeries();
             }
 

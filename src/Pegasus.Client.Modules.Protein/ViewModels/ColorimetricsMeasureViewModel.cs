@@ -445,7 +445,7 @@ namespace Pegasus.Client.Modules.Protein
             }
             else
             {
-                workflowArgs.Add("colorimetricslist", TypeSerializer.SerializeToString((selectedWavelengths)));
+                workflowArgs.Add("colorimetricslist", TypeSerializer.SerializeToString(selectedWavelengths));
                 shouldUpdate = true;
             }
 

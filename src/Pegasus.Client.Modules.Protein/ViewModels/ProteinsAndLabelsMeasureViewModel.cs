@@ -427,8 +427,7 @@ namespace Pegasus.Client.Modules.Protein
                 return;
             }
 
-            var args2 = new DialogParameters { { "WibHelpLevels", helpLevels } };
-            DialogService.ShowWibHelpSelectionDialog(args2);
+            DialogService.ShowWibHelpSelectionDialog(new DialogParameters { { "WibHelpLevels", helpLevels } });
         }
         #endregion
 

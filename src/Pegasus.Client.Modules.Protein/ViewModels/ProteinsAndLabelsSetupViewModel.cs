@@ -212,8 +212,7 @@ namespace Pegasus.Client.Modules.Protein
             {
                 if (_selectedDye1 == null)
                     if (Dyes.Count > 0)
-                        if (Dyes != null && Dyes.Count > 0)
-                            _selectedDye1 = Dyes[0];
+                        _selectedDye1 = Dyes[0];
                 return _selectedDye1;
             }
 
@@ -233,8 +232,7 @@ namespace Pegasus.Client.Modules.Protein
             {
                 if (_selectedDye2 == null)
                     if (Dyes.Count > 0)
-                        if (Dyes != null && Dyes.Count > 0)
-                            _selectedDye2 = Dyes[0];
+                        _selectedDye2 = Dyes[0];
                 return _selectedDye2;
             }
 
