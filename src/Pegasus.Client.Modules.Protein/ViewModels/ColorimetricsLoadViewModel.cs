@@ -176,9 +176,6 @@ namespace Pegasus.Client.Modules.Protein
 
         protected override DialogResult CreateResult(string parameter)
         {
-            if (!string.IsNullOrEmpty(parameter) && parameter == "false")
-            { return new DialogResult(ButtonResult.No); }
-
             if (SelectedStandardExperiment != null)
             {
                 ColorimetricsStandardData selectedStandardData = _colorimetricsStandardDatas.Where(x => x.ExperimentId == SelectedStandardExperiment.ExperimentId).FirstOrDefault();
